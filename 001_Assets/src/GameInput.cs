@@ -26,9 +26,9 @@ public static class GameInput
     }
     public static Key MapKey(KeyCode key)
     {
-        if(key>=KeyCode.A&&key<=KeyCode.Z)return Key.A+key-KeyCode.A;
-        if(key>=KeyCode.Alpha0&&key<=KeyCode.Alpha9)return key==KeyCode.Alpha0?Key.Digit0:Key.Digit1+key-KeyCode.Alpha1;
-        if(key>=KeyCode.F1&&key<=KeyCode.F12)return Key.F1+key-KeyCode.F1;
+        if(key>=KeyCode.A&&key<=KeyCode.Z)return Key.A+(key-KeyCode.A);
+        if(key>=KeyCode.Alpha0&&key<=KeyCode.Alpha9)return key==KeyCode.Alpha0?Key.Digit0:Key.Digit1+(key-KeyCode.Alpha1);
+        if(key>=KeyCode.F1&&key<=KeyCode.F12)return Key.F1+(key-KeyCode.F1);
         switch(key)
         {
         case KeyCode.Space: return Key.Space;

@@ -112,7 +112,7 @@ public static class StarterWeaponMount
                     * (side == 0 ? -0.49f : 0.49f);
                 socket.transform.rotation = basis6;
             }
-            return socket;
+            return socket.transform;
         }
         return wrist;
     }

@@ -132,7 +132,7 @@ public class BeaconMode:MonoBehaviour{
   message=ArmoryEquipmentAction.EquipRequirement(savedProfile,entry,slot,copies);
   if(message.Length>0)return false;
   if(ArmoryEquipmentAction.AlreadyEquipped(savedProfile,entry,slot,copies)){message=entry.Name+" ya está equipada en este mech.";return true;}
-  bool equipped=entry.Family==ArmoryFamily.RocketLuncher?SetHangarRocket(slot,copies):entry.Family==ArmoryFamily.Storm?SetHangarStorm(slot,entry.Energy,copies):SetHangarGemini(slot,entry.Energy,entry.Rank(savedProfile),entry.Maxed(savedProfile),copies);
+  bool equipped=entry.Family==ArmoryFamily.RocketLuncher?SetHangarRocket(slot,copies):entry.Family==ArmoryFamily.StarBreaker?SetHangarStorm(slot,entry.Energy,copies):SetHangarGemini(slot,entry.Energy,entry.Rank(savedProfile),entry.Maxed(savedProfile),copies);
   message=equipped?entry.Name+" equipada · "+copies+" arma"+(copies==1?"":"s")+" · cambio guardado.":"No se pudo equipar: revisa el mech seleccionado y su energía.";
   return equipped;
  }
@@ -526,7 +526,7 @@ public class BeaconMode:MonoBehaviour{
   remoteResultPilots=BattleStatisticsSync.Apply(Pilots,scores,ownCode);
   try{Finish(result);}finally{remoteResultPilots=null;}
  }
- public bool TryDeployRemotePartyPilot(PilotState pilot,int slot,int beacon){
+ public bool TryDeployRemotePartyPilot(PilotState pilot,int slot,int beacon=-1){
   if(!IsBattleActive||Finished||pilot==null||!pilot.IsRemotePartyMember||pilot.Mech==null||pilot.Mech.IsAlive||Time.time<pilot.NextDeployAt||slot<0||slot>=pilot.Destroyed.Length||pilot.Destroyed[slot]||!pilot.Profile.Equipped[slot]||!pilot.Profile.CombatReady(slot))return false;
   if(beacon>=0&&(beacon>=Nodes.Count||Nodes[beacon].owner!=pilot.Team))return false;
   return pilot.Mech.Deploy(slot,beacon>=0?Nodes[beacon].position:(Vector3?)null);

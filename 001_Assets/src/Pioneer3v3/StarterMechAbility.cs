@@ -159,7 +159,7 @@ public sealed class StarterMechAbility : MonoBehaviour
         for (int ring=0;ring<rings.Count;ring++) { rings[ring].localRotation=Quaternion.Euler(0,now*HaloSpin[ring],0); rims[ring].endColor=rims[ring].startColor=new Color(1,1,1,(.3f+.7f*shield)*.5f*alpha); }
         var head=Camera.main;
         int count=plates.Count;
-        var red=new Color(1f,.05f,.06f,.55f), peak=new Color(1f,.45f,.25f,.85f);
+        Color red=new Color(1f,.05f,.06f,.55f), peak=new Color(1f,.45f,.25f,.85f);
         for (int i=0;i<count;i++)
         {
             var plate=plates[i];

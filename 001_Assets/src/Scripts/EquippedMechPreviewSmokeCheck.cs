@@ -29,7 +29,7 @@ public sealed class EquippedMechPreviewSmokeCheck : MonoBehaviour
     void Check(bool ok, string message) { checks++; if (!ok) errors.Add(message); }
     int Parts(HangarOrbitView orbit, string material)
     {
-        Transform stage = ((MechPortrait.Model)typeof(HangarOrbitView).GetField("model", Private).GetValue(orbit)).Stage;
+        Transform stage = ((MechPortrait.Model)typeof(HangarOrbitView).GetField("model", Private).GetValue(orbit)).Stage.transform;
         return stage.GetComponentsInChildren<Renderer>(true).Count(r => r.sharedMaterials.Any(m => m != null && m.name.Contains(material)));
     }
     void Picture(Texture tex, string suffix)

@@ -181,7 +181,7 @@ public partial class ReferenceEquipmentMenu : MonoBehaviour
                 }
                 else if(candidate.Family==ArmoryFamily.RocketLuncher)
                     previewProfile.RocketCollection.Add(new(){Energy=candidate.Energy,Stars=1});
-                else if(candidate.Family==ArmoryFamily.StormRack)
+                else if(candidate.Family==ArmoryFamily.StarBreaker)
                     previewProfile.StormCollection.Add(new(){Energy=candidate.Energy,Stars=1});
                 else
                     previewProfile.GeminiCollection.Add(new(){Energy=candidate.Energy,Stars=1});
@@ -241,7 +241,7 @@ public partial class ReferenceEquipmentMenu : MonoBehaviour
         EnsureDraft();
         ArmoryEntry entry=draft[Side];
         if(!UpgradeVisible(entry,mode.Hangar))return false;
-        bool ok=entry.IsArco?mode.UpgradeHangarArco(entry.Energy):entry.IsBastion?mode.UpgradeHangarBastion(entry.Energy):entry.IsPrisma?mode.UpgradeHangarPrisma(entry.Energy):entry.IsForja?mode.UpgradeHangarForja(entry.Energy):entry.IsNemesis?mode.UpgradeHangarNemesis(entry.Energy):entry.IsLegion?mode.UpgradeHangarLegion(entry.Energy):entry.Normal?mode.UpgradeHangarShotgun(entry.Energy):entry.Family==ArmoryFamily.RocketLuncher?mode.UpgradeHangarRocket(entry.Energy):entry.Family==ArmoryFamily.StormRack?mode.UpgradeHangarStorm(entry.Energy):mode.UpgradeHangarGemini(entry.Energy);
+        bool ok=entry.IsArco?mode.UpgradeHangarArco(entry.Energy):entry.IsBastion?mode.UpgradeHangarBastion(entry.Energy):entry.IsPrisma?mode.UpgradeHangarPrisma(entry.Energy):entry.IsForja?mode.UpgradeHangarForja(entry.Energy):entry.IsNemesis?mode.UpgradeHangarNemesis(entry.Energy):entry.IsLegion?mode.UpgradeHangarLegion(entry.Energy):entry.Normal?mode.UpgradeHangarShotgun(entry.Energy):entry.Family==ArmoryFamily.RocketLuncher?mode.UpgradeHangarRocket(entry.Energy):entry.Family==ArmoryFamily.StarBreaker?mode.UpgradeHangarStorm(entry.Energy):mode.UpgradeHangarGemini(entry.Energy);
         message=ok?"Mejora guardada. Atributos actualizados.":"Necesitas "+WeaponUpgradeCost(entry,mode.Hangar)+" para mejorar el arma.";
         if(ok)
         {
@@ -327,7 +327,7 @@ public partial class ReferenceEquipmentMenu : MonoBehaviour
     bool IsStorm=>!arcoSelected&&!bastionSelected&&!prismaSelected&&!IsForja&&!IsNemesis&&!IsNormal&&!IsRocket&&host.Page==2;
     public ArmoryEntry SelectedWeapon=>new ArmoryEntry
     {
-        Family=arcoSelected?ArmoryFamily.Arco:bastionSelected?ArmoryFamily.Bastion:prismaSelected?ArmoryFamily.Rayos:IsForja?ArmoryFamily.Forja:IsNemesis?ArmoryFamily.Nemesis:IsLegion?ArmoryFamily.Legion:IsShotgun?ArmoryFamily.Shotgun:IsRocket?ArmoryFamily.RocketLuncher:IsStorm?ArmoryFamily.StormRack:ArmoryFamily.Gemelas,
+        Family=arcoSelected?ArmoryFamily.Arco:bastionSelected?ArmoryFamily.Bastion:prismaSelected?ArmoryFamily.Prisma:IsForja?ArmoryFamily.Forja:IsNemesis?ArmoryFamily.Nemesis:IsLegion?ArmoryFamily.Legion:IsShotgun?ArmoryFamily.Shotgun:IsRocket?ArmoryFamily.RocketLuncher:IsStorm?ArmoryFamily.StarBreaker:ArmoryFamily.Gemelas,
         Energy=Energy
     };
     public int SelectedCopies=>Copies;
@@ -450,7 +450,7 @@ public partial class ReferenceEquipmentMenu : MonoBehaviour
         if(entry!=null && entry.Rank(mode.Hangar)<1)
         {
             if(mode.Hangar.Balance(entry.Currency)<entry.Price){message=ArmoryEquipmentAction.PurchaseRequirement(mode.Hangar,entry);return false;}
-            bool bought=entry.IsArco?mode.BuyHangarArco(entry.Energy):entry.IsBastion?mode.BuyHangarBastion(entry.Energy):entry.IsPrisma?mode.BuyHangarPrisma(entry.Energy):entry.IsForja?mode.BuyHangarForja(entry.Energy):entry.IsNemesis?mode.BuyHangarNemesis(entry.Energy):entry.IsLegion?mode.BuyHangarLegion(entry.Energy):entry.Normal?mode.BuyHangarShotgun(entry.Energy):entry.Family==ArmoryFamily.RocketLuncher?mode.BuyHangarRocket(entry.Energy):entry.Family==ArmoryFamily.StormRack?mode.BuyHangarStorm(entry.Energy):mode.BuyHangarGemini(entry.Energy);
+            bool bought=entry.IsArco?mode.BuyHangarArco(entry.Energy):entry.IsBastion?mode.BuyHangarBastion(entry.Energy):entry.IsPrisma?mode.BuyHangarPrisma(entry.Energy):entry.IsForja?mode.BuyHangarForja(entry.Energy):entry.IsNemesis?mode.BuyHangarNemesis(entry.Energy):entry.IsLegion?mode.BuyHangarLegion(entry.Energy):entry.Normal?mode.BuyHangarShotgun(entry.Energy):entry.Family==ArmoryFamily.RocketLuncher?mode.BuyHangarRocket(entry.Energy):entry.Family==ArmoryFamily.StarBreaker?mode.BuyHangarStorm(entry.Energy):mode.BuyHangarGemini(entry.Energy);
             message=bought?entry.Name+" comprada. Pulsa Añadir para instalarla.":"No se pudo completar la compra.";
             return bought;
         }

@@ -10,7 +10,7 @@ public static class AdaptiveCombatCamera
     }
 
     public static float Desired(Vector3 feet, Vector3 baseCamera, float hullYaw, Vector2 aim,
-        float height, float radius, float spawnHeight, PracticeTarget target)
+        float height, float radius, float spawnHeight, PracticeTarget target = null)
     {
         float pitch = Mathf.InverseLerp(12f, 32f, aim.y);
         if (pitch <= 0f) return 0f;

@@ -142,9 +142,9 @@ public sealed class Aim529RigCheck : MonoBehaviour
                 float age = Time.time - began;
                 go.transform.position = start + new Vector3(Mathf.Sin(age * 4.0f), 4f + Mathf.Sin(age * 5f) * 2f, 40f);
                 Physics.SyncTransforms();
-                owner.ApplyRemoteControls(Vector2.zero, Vector3.forward, fire: true, firePressed: true,
-                    dash: false, dashPressed: false, deltaTime: Time.deltaTime, jump: false, jumpHeld: false,
-                    lockedTarget: target, lockedDeploymentId: target.DeploymentId, authorityInput: true);
+                owner.ApplyRemoteControls(Vector2.zero, Vector3.forward, fireLeft: true, fireRight: true,
+                    reloadLeft: false, reloadRight: false, deltaTime: Time.deltaTime,
+                    arcTarget: target, arcDeployment: target.DeploymentId, hasArcTarget: true);
                 yield return null;
             }
             Check(load.Sides.Ammo(0) == 0 && load.Sides.Ammo(1) == 0,

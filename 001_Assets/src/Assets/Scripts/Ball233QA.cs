@@ -84,7 +84,7 @@ public sealed class Ball233Check : MonoBehaviour
         foreach (ArmoryEntry entry in ArmorySearch.Entries()) if (entry.Energy == 6)
         {
             OwnedGemini owned = new OwnedGemini { Energy = 6, Stars = 6, Maxed = true };
-            List<OwnedGemini> list = entry.Family == ArmoryFamily.Gemelas ? test.GeminiCollection : entry.Family == ArmoryFamily.Storm ? test.StormCollection : entry.Family == ArmoryFamily.RocketLuncher ? test.RocketCollection : entry.IsNemesis ? test.NemesisCollection : entry.IsLegion ? test.LegionCollection : test.ShotgunCollection;
+            List<OwnedGemini> list = entry.Family == ArmoryFamily.Gemelas ? test.GeminiCollection : entry.Family == ArmoryFamily.StarBreaker ? test.StormCollection : entry.Family == ArmoryFamily.RocketLuncher ? test.RocketCollection : entry.IsNemesis ? test.NemesisCollection : entry.IsLegion ? test.LegionCollection : test.ShotgunCollection;
             list.RemoveAll(r => r.Energy == 6); list.Add(owned);
         }
         owner.Pilot.Profile = test;

@@ -13,6 +13,6 @@ public static class ClientFocusDiagnostics{
         string owner="no disponible";
         try{GetWindowThreadProcessId(GetForegroundWindow(),out uint id);using(var process=Process.GetProcessById((int)id))owner=process.ProcessName+" pid="+id;}
         catch(Exception){}
-        Debug.Log($"[FOCO] evento={kind} valor={value} focoUnity={Application.isFocused} segundoPlano={Application.runInBackground} cursor={Cursor.lockState} tiempo={Time.unscaledTime:F2}s primerPlano={owner}. Unity no proporciona el motivo del cambio de foco.");
+        UnityEngine.Debug.Log($"[FOCO] evento={kind} valor={value} focoUnity={Application.isFocused} segundoPlano={Application.runInBackground} cursor={Cursor.lockState} tiempo={Time.unscaledTime:F2}s primerPlano={owner}. Unity no proporciona el motivo del cambio de foco.");
     }
 }

@@ -90,10 +90,6 @@ public struct RecoveryBeaconCandidate
     public float ExperienceCost;
 }
 
-public enum SupportAdvice { None, Reinforce, Regroup }
-
-public enum TeslaAbilityState { Unavailable, Ready, Active, Recharging }
-
 public struct TeslaCandidate
 {
     public int Id;

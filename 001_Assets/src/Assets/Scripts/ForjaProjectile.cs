@@ -1,4 +1,4 @@
-using HangarGeneralChat;
+using static HangarGeneralChat;
 using UnityEngine;
 using UnityEngine.Rendering;
 

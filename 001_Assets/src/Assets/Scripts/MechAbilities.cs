@@ -267,7 +267,7 @@ public sealed class ConcordiaWaterSurface : MonoBehaviour
     {
         if (material == null || lastTier == GameGraphics.Current.Tier) return;
         lastTier = GameGraphics.Current.Tier;
-        material.SetFloat("_Detail", lastTier == GraphicsTier.Potato ? 0 : lastTier == GraphicsTier.Medium ? 1 : 2);
+        material.SetFloat("_Detail", lastTier == GraphicsTier.Low ? 0 : lastTier == GraphicsTier.Medium ? 1 : 2);
     }
 
     static void Release(UnityEngine.Object asset)

@@ -6,7 +6,7 @@ public static class MechProgression
     public const int StartingStars = 1;
     public const int StartingEnergy = 8;
 
-    public static DeathAngelRank Rank(int slot, int stars, bool maxed)
+    public static DeathAngelRank Rank(int slot, int stars = StartingStars, bool maxed = false)
     {
         if (slot == 11)
         {

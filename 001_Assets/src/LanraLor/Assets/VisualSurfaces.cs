@@ -3,7 +3,7 @@ using UnityEngine;
 public static class VisualSurfaces
 {
     private static Texture2D steel, stone;
-    public static void Apply(Material material, bool metal, float tiling)
+    public static void Apply(Material material, bool metal = true, float tiling = 1f)
     { if (steel==null){steel=Build(true);stone=Build(false);} material.mainTexture=metal?steel:stone; material.mainTextureScale=Vector2.one*tiling; }
     private static Texture2D Build(bool metal)
     {

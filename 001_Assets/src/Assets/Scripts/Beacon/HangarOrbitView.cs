@@ -172,7 +172,7 @@ public class HangarOrbitView : MonoBehaviour
 
     public Texture ViewWeapon(ArmoryEntry entry)
     {
-        var resource = entry.Family == ArmoryFamily.MechaniskWeapon
+        var resource = entry.Family == ArmoryFamily.StarBreaker
                            ? "JalvaTec/StarBreaker_L" : entry.Resource(0);
         var key = "weapon-only:" + resource;
         if (Event.current != null && Event.current.type != EventType.Repaint)
@@ -186,7 +186,7 @@ public class HangarOrbitView : MonoBehaviour
             selected = 0;
             previewKey = key;
             sourcePortrait = null;
-            if (entry.Family == ArmoryFamily.MechaniskWeapon)
+            if (entry.Family == ArmoryFamily.StarBreaker)
             {
                 var holder = new GameObject("Vista StarBreaker");
                 try

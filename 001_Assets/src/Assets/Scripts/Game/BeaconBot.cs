@@ -508,7 +508,7 @@ public class BeaconBot : MonoBehaviour
         HealSeekOrder order = pursue.Step(now, new HealSeekInput {
             Fraction = fraction, Distance = distance, InDanger = underFire,
             InsideDome = heal.ActiveRemaining > 0f && distance <= 14f, TargetId = PilotIndex(wounded) });
-        if (order == HealSeekOrder.Idle) return false;
+        if (order == HealSeekOrder.None) return false;
         Task = order == HealSeekOrder.Hold ? "Curando a " + requester.Name : "Acudir a curar a " + requester.Name;
         goal = order == HealSeekOrder.Hold ? transform.position : StandOff(wounded.transform.position, 4.8f);
         return true;

@@ -207,9 +207,9 @@ public sealed class SideArmoryWeapon : MonoBehaviour, IManualReloadWeapon
                     f.GetComponent<RocketLuncherVisual>().RockBakedRoundOrigins=true;
                 }
                 else if (e.Family == ArmoryFamily.RocketLuncher) StarterWeaponMount.FitRocket(gunFrame, slot, side);
-                else if (MechRoster.Added(slot)) StarterWeaponMount.Fit(gunFrame, slot, side, e.Family==ArmoryFamily.Storm ? 16 : e.Energy,
+                else if (MechRoster.Added(slot)) StarterWeaponMount.Fit(gunFrame, slot, side, e.Family==ArmoryFamily.StarBreaker ? 16 : e.Energy,
                     slot==10 || (slot==7 && (e.Family==ArmoryFamily.Gemelas || e.Normal || e.IsNemesis)) || (slot==6 && e.IsLegion) || slot == 5,
-                    presence * (e.Family == ArmoryFamily.Storm ? .5f : WeaponVisualScale.MountedMultiplier(e.Family, e.Energy)), false,slot==7 && (e.Normal||e.IsNemesis)); else
+                    presence * (e.Family == ArmoryFamily.StarBreaker ? .5f : WeaponVisualScale.MountedMultiplier(e.Family, e.Energy)), false,slot==7 && (e.Normal||e.IsNemesis)); else
                 {
                     gunFrame.localScale *= presence;
                     WeaponMountAdapter.Fit(gunFrame, slot, side, slot == 2 || e.Normal || e.IsNemesis);
@@ -515,7 +515,7 @@ public sealed class SideArmoryWeapon : MonoBehaviour, IManualReloadWeapon
                 {
                     if (!pending[side] && !stormFiring[side] && ammo[side] > 0)
                     {
-                        if (e.Family == ArmoryFamily.Storm)
+                        if (e.Family == ArmoryFamily.StarBreaker)
                         {
                             ready[side] = Time.time + spec.ReloadSeconds;
                             stormFiring[side] = true;

@@ -430,7 +430,7 @@ public class ArenaPrototype : MonoBehaviour
         bool guestBattle = chat != null && chat.IsGuestBattle;
         if (guestBattle) chat.QueueBattleOrder(code, PlayerHealth, ally ?? marked);
         mode.QuickMessage(PlayerHealth.Pilot, code, marked, ally != null ? ally.Pilot : null,
-            deliver: !guestBattle);
+            execute: !guestBattle);
     }
 
     void Update()
@@ -896,7 +896,7 @@ public class ArenaPrototype : MonoBehaviour
             string cometaStatus=isCaptain&&!flying&&flight!=null?flight.Airborne?"ATERRIZAJE":
                 remaining>0?"RECARGA":null:null;
             CombatHUD.Ability(r,flight!=null?flight.Fill:1f,CombatHUD.Cyan,cometaHotkey,remaining>0?Mathf.CeilToInt(remaining).ToString():"","ESPACIO",
-                flying,status:cometaStatus);return;
+                flying,stateOverride:cometaStatus);return;
         }
         if(Loadout!=null&&Loadout.IsStarter)
         {
@@ -1013,7 +1013,7 @@ public class ArenaPrototype : MonoBehaviour
                         side == 0 ? "CLIC IZQUIERDO" : "CLIC DERECHO";
                     var sidesState = armasHud;
                     CombatHUD.Weapon(r, entry.Name.ToUpperInvariant(), entry.Family == ArmoryFamily.Gemelas ? 9 :
-                        entry.Family == ArmoryFamily.Legion ? 10 : entry.Family == ArmoryFamily.Ascension ? 11 :
+                        entry.Family == ArmoryFamily.Legion ? 10 : entry.Family == ArmoryFamily.StarBreaker ? 11 :
                         entry.Family == ArmoryFamily.Shotgun ? 12 : entry.Family == ArmoryFamily.RocketLuncher ? 13 :
                         entry.IsNemesis ? 14 : entry.IsForja ? 15 : entry.IsPrisma ? 16 : entry.IsBastion ? 17 :
                         entry.IsArco ? 18 : 0, Mathf.Max(0, HudAmmo(side,sides.Ammo(side))),

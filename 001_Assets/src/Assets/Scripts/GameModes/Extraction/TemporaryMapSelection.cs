@@ -31,7 +31,7 @@ public sealed class TemporaryMapSelection : MonoBehaviour
             if(RocketArmoryButtons.Button(new Rect(480,385,440,112),"Captura de balizas",1,28))
             {modeSelection=1;draft=(int)BattleMapRuntime.Choice>=8?BattleMapChoice.Aleatorio:BattleMapRuntime.Choice;}
             if(RocketArmoryButtons.Button(new Rect(1000,385,440,112),"Eliminación 5 contra 5",1,28))
-            {modeSelection=2;draft=(BattleMapRuntime.Choice>=BattleMapChoice.MesasDelViento?BattleMapRuntime.Choice:BattleMapChoice.MesasDelViento);}
+            {modeSelection=2;draft=(BattleMapRuntime.Choice>=BattleMapChoice.Mesas?BattleMapRuntime.Choice:BattleMapChoice.Mesas);}
             SettingsVisualStyle.Text(new Rect(1000,505,440,45),"10 minutos · Sin balizas",22,false,TextAnchor.MiddleCenter);
         }
         else

@@ -13,7 +13,7 @@ public static class ArcoAimAssist
             out point, out _);
     }
 
-    public static bool CanKeepSelection(PracticeTarget owner, PracticeTarget target, Vector3 aim, float range)
+    public static bool CanKeepSelection(PracticeTarget owner, PracticeTarget target, Vector3 aim, float range = Mathf.Infinity)
     {
         if (owner == null || target == owner || !CombatAim.CanMark(target, owner.Team) ||
             Vector3.Distance(owner.transform.position, target.transform.position) > range) return false;

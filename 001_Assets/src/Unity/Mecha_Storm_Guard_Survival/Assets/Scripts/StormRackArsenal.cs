@@ -135,7 +135,7 @@ public static class WeaponVisualScale
         if (family == ArmoryFamily.Gemelas && energy == 8) return Gemelas8Reduction208;
         if (family == ArmoryFamily.Legion) return LegionReduction200;
         if (family == ArmoryFamily.Shotgun && energy == 16) return Shotgun16Reduction204;
-        if (family == ArmoryFamily.Boltgan) return ForEnergy(16) * .5f / ForEnergy(energy) * StormLength(16) / StormLength(energy);
+        if (family == ArmoryFamily.StarBreaker) return ForEnergy(16) * .5f / ForEnergy(energy) * StormLength(16) / StormLength(energy);
         return 1f;
     }
 
