@@ -97,6 +97,12 @@ namespace UnityEngine
             else if (type == typeof(AudioClip)) asset = AudioClip.Internal_FromWav(bytes, name);
             else if (type == typeof(Shader)) asset = Shader.Find(ShaderName(file));
             else if (type == typeof(TextAsset)) asset = new TextAsset { Bytes = bytes };
+            else if (type == typeof(AnimationClip))
+            {
+                JsonElement root = JsonDocument.Parse(bytes).RootElement;
+                asset = AnimationClip.Internal_Create(name, root.GetProperty("length").GetSingle(),
+                    root.TryGetProperty("frameRate", out JsonElement rate) ? rate.GetSingle() : 30f);
+            }
             else if (type == typeof(Material))
             {
                 JsonElement root = JsonDocument.Parse(bytes).RootElement;

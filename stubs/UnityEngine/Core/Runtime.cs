@@ -104,6 +104,7 @@ namespace UnityEngine
             {
                 string prefix = type == LogType.Log ? "" : "[" + type + "] ";
                 Console.Out.WriteLine(prefix + message);
+                if (type == LogType.Exception) Console.Out.WriteLine(stackTrace);
                 Console.Out.Flush();
             }
             Application.RaiseLog(message, stackTrace ?? "", type);

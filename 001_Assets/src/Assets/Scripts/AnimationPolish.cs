@@ -1,5 +1,4 @@
 using UnityEngine;
-using Lanratix.Theming;
 
 /// <summary>Procedural humanoid gait: resets pelvis and spine to their rest pose, then adds pelvis sway and spine aim.</summary>
 public sealed class HumanoidGait

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
-using Lanratix.Theming;
 /// <summary>Checks the ice particle effect on a chilled mech: no 'Cristal' objects, particle budget, reach after moving and cleanup.</summary>
 public sealed class IceFrost015Check : MonoBehaviour
 {

@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// Frost is attached to real mesh/skinned surfaces and uses unlit particles, plus one shared cold mist emitter.
 /// </summary>
-public sealed class MechIceCrystals : MonoBehaviour
+public class MechIceCrystals : MonoBehaviour
 {
     public const float FrostLife = 0.9f;
     public static int ParticleBudget = 150;
@@ -249,3 +249,6 @@ public sealed class MechIceCrystals : MonoBehaviour
         glow = null; soft = null;
     }
 }
+
+/// <summary>Escarcha de un mech congelado: el nombre con que la añaden PracticeTarget y las pruebas de frío.</summary>
+public sealed class MechFrost : MechIceCrystals { }

@@ -10,7 +10,9 @@ public static class DeathAngelModel
         var visual = new GameObject("DeathAngel visual");
         visual.transform.SetParent(root, false);
         visual.transform.localPosition = Vector3.down * 2.25f;
-        AngelEspectroR7Model.InstantiateBody(visual.transform);
+        var body = AngelEspectroR7Model.InstantiateBody(visual.transform);
+        visual.AddComponent<HoverMotion>().StabilizeAimPitch = true;
+        AngelBackTurbine.Build(visual.transform, body.GetComponentInChildren<MeshFilter>());
         // Interim three-limb pose.
         visual.AddComponent<JalvaTecPose>();
 

@@ -133,6 +133,7 @@ public sealed class PlayerMechLoadout : MonoBehaviour
         if (rockPrefab) octopus.gameObject.AddComponent<RockApprovedVisual>().Initialize(turret);
         else octopus.gameObject.AddComponent<BallVisual>().Initialize(turret);
         InitializeStarters(turret);
+        InitializeGuardian(turret); InitializeTesla(turret); InitializeAracnido(turret);
         Volador = VoladorFlight.Create(transform, turret);
         addedBodies[12] = Volador.transform;
         Volador.gameObject.SetActive(false);
