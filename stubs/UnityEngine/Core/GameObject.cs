@@ -27,7 +27,8 @@ namespace UnityEngine
         }
 
         public Transform transform => transformValue;
-        public int layer { get; set; }
+        int layerValue;
+        public int layer { get => layerValue; set { if (layerValue != value) Physics.Structure++; layerValue = value; } }
         public bool activeSelf => activeSelfValue;
 
         public bool activeInHierarchy
@@ -46,6 +47,7 @@ namespace UnityEngine
             List<GameObject> before = Engine.Hierarchy(this).Where(g => g.activeInHierarchy).ToList();
             activeSelfValue = value;
             if (IsPrefabAsset) return;
+            Physics.Structure++;
             if (value) Engine.OnBecameActive(this);
             else foreach (GameObject g in before) Engine.OnBecameInactive(g);
         }

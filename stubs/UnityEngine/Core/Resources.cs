@@ -114,6 +114,8 @@ namespace UnityEngine
             {
                 asset = (Object)Activator.CreateInstance(type, true);
                 if (extension.EndsWith(".json")) Apply(asset, JsonDocument.Parse(bytes).RootElement, null);
+                // An imported mesh always has its normals.
+                if (asset is Mesh mesh && mesh.normals.Length != mesh.vertexCount) mesh.RecalculateNormals();
             }
             if (asset == null) return null;
             asset.name = name;
@@ -201,9 +203,11 @@ namespace UnityEngine
             if (type.IsArray || (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)))
             {
                 Type element = type.IsArray ? type.GetElementType() : type.GetGenericArguments()[0];
-                object[] items = value.EnumerateArray().Select(e => Convert(e, element, root)).ToArray();
-                if (element == typeof(Vector3) && items.Length > 0 && value[0].ValueKind == JsonValueKind.Number)
-                    items = Enumerable.Range(0, items.Length / 3).Select(i => (object)new Vector3(value[3 * i].GetSingle(), value[3 * i + 1].GetSingle(), value[3 * i + 2].GetSingle())).ToArray();
+                // Vector3 arrays may be written flat: [x,y,z,x,y,z...].
+                bool flat = element == typeof(Vector3) && value.GetArrayLength() > 0 && value[0].ValueKind == JsonValueKind.Number;
+                object[] items = flat
+                    ? Enumerable.Range(0, value.GetArrayLength() / 3).Select(i => (object)new Vector3(value[3 * i].GetSingle(), value[3 * i + 1].GetSingle(), value[3 * i + 2].GetSingle())).ToArray()
+                    : value.EnumerateArray().Select(e => Convert(e, element, root)).ToArray();
                 Array array = Array.CreateInstance(element, items.Length);
                 for (int i = 0; i < items.Length; i++) array.SetValue(items[i], i);
                 if (type.IsArray) return array;

@@ -12,11 +12,14 @@ namespace UnityEngine
         Quaternion localRotationValue = Quaternion.identity;
         Vector3 localScaleValue = Vector3.one;
 
+        // Bumped on every local change, so that cached world data (physics shapes) can tell it is stale.
+        internal int Version;
+
         internal Transform() { }
 
-        public Vector3 localPosition { get => localPositionValue; set => localPositionValue = value; }
-        public Quaternion localRotation { get => localRotationValue; set => localRotationValue = Normalized(value); }
-        public Vector3 localScale { get => localScaleValue; set => localScaleValue = value; }
+        public Vector3 localPosition { get => localPositionValue; set { localPositionValue = value; Version++; } }
+        public Quaternion localRotation { get => localRotationValue; set { localRotationValue = Normalized(value); Version++; } }
+        public Vector3 localScale { get => localScaleValue; set { localScaleValue = value; Version++; } }
 
         static Quaternion Normalized(Quaternion q)
         {
@@ -58,7 +61,7 @@ namespace UnityEngine
         public Vector3 position
         {
             get => parentValue == null ? localPositionValue : parentValue.TransformPoint(localPositionValue);
-            set => localPositionValue = parentValue == null ? value : parentValue.InverseTransformPoint(value);
+            set => localPosition = parentValue == null ? value : parentValue.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
@@ -109,13 +112,14 @@ namespace UnityEngine
             parentValue?.children.Remove(this);
             parentValue = parent;
             parent?.children.Add(this);
+            Version++;
             if (parent != null) gameObject.SceneHandle = parent.gameObject.SceneHandle;
             if (worldPositionStays)
             {
                 position = worldPosition;
                 rotation = worldRotation;
                 Vector3 parentScale = parent == null ? Vector3.one : parent.lossyScale;
-                localScaleValue = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
+                localScale = new Vector3(Divide(worldScale.x, parentScale.x), Divide(worldScale.y, parentScale.y), Divide(worldScale.z, parentScale.z));
             }
             Engine.OnParentChanged(this, wasActive);
         }

@@ -1,6 +1,7 @@
-// Stand-in for Unity's TextMesh: keeps the 3D text and its look; nothing is drawn.
+// Stand-in for Unity's TextMesh: keeps the 3D text and its look, with the font material on its renderer; nothing is drawn.
 namespace UnityEngine
 {
+    [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
         string m_text = "";
@@ -16,5 +17,12 @@ namespace UnityEngine
         public float characterSize { get => m_characterSize; set => m_characterSize = value; }
         public Color color { get => m_color; set => m_color = value; }
         public int fontSize { get => m_fontSize; set => m_fontSize = value; }
+
+        // Unity gives the text's MeshRenderer the font's material.
+        internal override void Internal_OnAttach()
+        {
+            Renderer renderer = GetComponent<Renderer>();
+            if (renderer != null && renderer.sharedMaterial == null) renderer.sharedMaterial = new Material(Shader.Find("GUI/Text Shader")) { name = "Font Material" };
+        }
     }
 }

@@ -32,9 +32,9 @@ namespace UnityEngine
 
         static readonly Dictionary<Type, MethodInfo> hitMessages = new Dictionary<Type, MethodInfo>();
 
-        public Vector3 center { get => centerValue; set => centerValue = value; }
-        public float height { get => heightValue; set => heightValue = value; }
-        public float radius { get => radiusValue; set => radiusValue = value; }
+        public Vector3 center { get => centerValue; set { centerValue = value; Revision++; } }
+        public float height { get => heightValue; set { heightValue = value; Revision++; } }
+        public float radius { get => radiusValue; set { radiusValue = value; Revision++; } }
         public float slopeLimit { get => slopeLimitValue; set => slopeLimitValue = value; }
         public float stepOffset { get => stepOffsetValue; set => stepOffsetValue = value; }
         public bool isGrounded => groundedValue;
@@ -121,9 +121,9 @@ namespace UnityEngine
             PhysVec min = PhysVec.Min(bottom, top) - grow, max = PhysVec.Max(bottom, top) + grow;
             var list = new List<PhysShape>();
             Transform own = transform;
-            foreach (Collider c in Collider.Registered)
+            foreach (Collider c in Physics.Internal_Candidates(-1, false, min, max))
             {
-                if (ReferenceEquals(c, this) || !c.Internal_InWorld || c.isTrigger) continue;
+                if (ReferenceEquals(c, this)) continue;
                 if (c.transform.IsChildOf(own) || Physics.Internal_Ignored(this, c)) continue;
                 c.Internal_Candidates((lo, hi) => PhysMath.BoxesOverlap(lo, hi, min, max), list);
             }

@@ -14,19 +14,21 @@ namespace UnityEngine
         bool enabledValue = true;
         bool triggerValue;
 
-        public bool enabled { get => enabledValue; set => enabledValue = value; }
-        public bool isTrigger { get => triggerValue; set => triggerValue = value; }
+        public bool enabled { get => enabledValue; set { if (enabledValue != value) Physics.Structure++; enabledValue = value; } }
+        public bool isTrigger { get => triggerValue; set { if (triggerValue != value) Physics.Structure++; triggerValue = value; } }
 
         internal override void Internal_OnAttach()
         {
             base.Internal_OnAttach();
             if (registeredSet.Add(this)) Registered.Add(this);
+            Physics.Structure++;
         }
 
         internal override void Internal_OnDestroy()
         {
             base.Internal_OnDestroy();
             if (registeredSet.Remove(this)) Registered.Remove(this);
+            Physics.Structure++;
         }
 
         // Present in the physics world: not destroyed, enabled, on an active GameObject.
@@ -35,11 +37,27 @@ namespace UnityEngine
         // The collider's convex pieces in world space.
         internal virtual void Internal_Shapes(List<PhysShape> into) { }
 
+        // Bumped when a shape parameter changes; with the transforms' versions it keys the cached world shapes.
+        internal int Revision;
+        [NonSerialized] List<PhysShape> shapeCache;
+        [NonSerialized] long shapeKey;
+
+        internal long Internal_WorldKey()
+        {
+            long key = Revision + 1;
+            for (Transform t = transform; !ReferenceEquals(t, null); t = t.parentValue) key = key * 1000003 + t.Version * 31L + t.InstanceId;
+            return key;
+        }
+
         internal virtual IReadOnlyList<PhysShape> Internal_Shapes()
         {
+            long key = Internal_WorldKey();
+            if (shapeCache != null && key == shapeKey) return shapeCache;
             var list = new List<PhysShape>();
             Internal_Shapes(list);
             foreach (PhysShape s in list) s.Owner = this;
+            shapeCache = list;
+            shapeKey = key;
             return list;
         }
 
@@ -144,15 +162,15 @@ namespace UnityEngine
         Vector3 sizeValue = Vector3.one;
         bool sized;
 
-        public Vector3 center { get => centerValue; set { centerValue = value; sized = true; } }
-        public Vector3 size { get => sizeValue; set { sizeValue = value; sized = true; } }
+        public Vector3 center { get => centerValue; set { centerValue = value; sized = true; Revision++; } }
+        public Vector3 size { get => sizeValue; set { sizeValue = value; sized = true; Revision++; } }
 
         internal override void Internal_OnAttach()
         {
             base.Internal_OnAttach();
             if (sized) return;
             sized = true;
-            if (Internal_MeshBounds() is Bounds b) { centerValue = b.center; sizeValue = b.size; }
+            if (Internal_MeshBounds() is Bounds b) { centerValue = b.center; sizeValue = b.size; Revision++; }
         }
 
         internal override void Internal_Shapes(List<PhysShape> into)
@@ -169,7 +187,7 @@ namespace UnityEngine
         float radiusValue = 0.5f;
         bool sized;
 
-        public float radius { get => radiusValue; set { radiusValue = value; sized = true; } }
+        public float radius { get => radiusValue; set { radiusValue = value; sized = true; Revision++; } }
 
         internal override void Internal_OnAttach()
         {
@@ -201,10 +219,10 @@ namespace UnityEngine
         int directionValue = 1;
         bool sized;
 
-        public Vector3 center { get => centerValue; set { centerValue = value; sized = true; } }
-        public float radius { get => radiusValue; set { radiusValue = value; sized = true; } }
-        public float height { get => heightValue; set { heightValue = value; sized = true; } }
-        public int direction { get => directionValue; set { directionValue = value; sized = true; } }
+        public Vector3 center { get => centerValue; set { centerValue = value; sized = true; Revision++; } }
+        public float radius { get => radiusValue; set { radiusValue = value; sized = true; Revision++; } }
+        public float height { get => heightValue; set { heightValue = value; sized = true; Revision++; } }
+        public int direction { get => directionValue; set { directionValue = value; sized = true; Revision++; } }
 
         internal override void Internal_OnAttach()
         {
@@ -241,7 +259,7 @@ namespace UnityEngine
         [NonSerialized] PhysTree cachedTree;
         [NonSerialized] Mesh cachedMesh;
         [NonSerialized] int cachedRevision;
-        [NonSerialized] Matrix4x4 cachedMatrix;
+        [NonSerialized] long cachedKey;
 
         public Mesh sharedMesh { get => meshValue; set { meshValue = value; meshChosen = true; } }
 
@@ -259,9 +277,10 @@ namespace UnityEngine
         {
             Mesh mesh = meshValue;
             if (mesh == null) return null;
-            Matrix4x4 m = transform.localToWorldMatrix;
-            if (cachedTree == null || !ReferenceEquals(cachedMesh, mesh) || cachedRevision != mesh.Internal_Revision || !cachedMatrix.Equals(m))
+            long key = Internal_WorldKey();
+            if (cachedTree == null || !ReferenceEquals(cachedMesh, mesh) || cachedRevision != mesh.Internal_Revision || cachedKey != key)
             {
+                Matrix4x4 m = transform.localToWorldMatrix;
                 var shapes = new List<PhysShape>();
                 Vector3[] vertices = mesh.Internal_Vertices;
                 var world = new PhysVec[vertices.Length];
@@ -278,7 +297,7 @@ namespace UnityEngine
                 cachedTree = new PhysTree(shapes);
                 cachedMesh = mesh;
                 cachedRevision = mesh.Internal_Revision;
-                cachedMatrix = m;
+                cachedKey = key;
             }
             return cachedTree;
         }

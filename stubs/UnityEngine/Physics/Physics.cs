@@ -15,8 +15,6 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        public static void SyncTransforms() { }
-
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)
         {
             if (collider1 == null || collider2 == null) return;
@@ -111,18 +109,102 @@ namespace UnityEngine
         // ---- the shared machinery ----
         internal static bool Internal_HitsTriggers(QueryTriggerInteraction q) => (int)q == 2 || ((int)q == 0 && QueriesHitTriggers);
 
-        // Colliders a query may see, as a snapshot (game callbacks may add or destroy colliders meanwhile).
-        internal static Collider[] Internal_Candidates(int layerMask, bool hitTriggers)
+        // ---- broadphase ----
+        // The colliders in the world with their bounds in a grid over x/z, rebuilt once a frame, on SyncTransforms and when
+        // a collider comes, goes or changes state (as Unity syncs transforms to physics at its step or on SyncTransforms).
+        // The narrow phase always tests the colliders' current shapes; bounds get a margin for motion within the frame.
+        internal static int Structure;
+        static int builtFrame = -1, builtStructure = -1;
+        static Collider[] live = new Collider[0];
+        static PhysVec[] liveMin = new PhysVec[0], liveMax = new PhysVec[0];
+        static readonly Dictionary<long, List<int>> grid = new Dictionary<long, List<int>>();
+        static readonly List<int> huge = new List<int>();
+        static int[] stamps = new int[0];
+        static int stamp;
+        const double CellSize = 12, Margin = 1.0;
+        const int MaxCellsPerCollider = 400, MaxCellsPerQuery = 900;
+
+        static long CellKey(long x, long z) => (x << 32) ^ (z & 0xffffffffL);
+        static long Cell(double v) => (long)Math.Floor(v / CellSize);
+
+        static void Rebuild()
         {
-            var list = new List<Collider>(Collider.Registered.Count);
+            builtFrame = Time.frameCount;
+            builtStructure = Structure;
+            var colliders = new List<Collider>();
+            var mins = new List<PhysVec>();
+            var maxs = new List<PhysVec>();
             foreach (Collider c in Collider.Registered)
             {
                 if (!c.Internal_InWorld) continue;
-                if (c.isTrigger && !hitTriggers) continue;
-                if ((layerMask & (1 << (c.gameObject.layer & 31))) == 0) continue;
-                list.Add(c);
+                IReadOnlyList<PhysShape> shapes = c.Internal_Shapes();
+                if (shapes.Count == 0) continue;
+                PhysVec min = shapes[0].Min, max = shapes[0].Max;
+                for (int i = 1; i < shapes.Count; i++) { min = PhysVec.Min(min, shapes[i].Min); max = PhysVec.Max(max, shapes[i].Max); }
+                colliders.Add(c);
+                mins.Add(min - new PhysVec(Margin, Margin, Margin));
+                maxs.Add(max + new PhysVec(Margin, Margin, Margin));
             }
-            return list.ToArray();
+            live = colliders.ToArray();
+            liveMin = mins.ToArray();
+            liveMax = maxs.ToArray();
+            stamps = new int[live.Length];
+            grid.Clear();
+            huge.Clear();
+            for (int i = 0; i < live.Length; i++)
+            {
+                long x0 = Cell(liveMin[i].x), x1 = Cell(liveMax[i].x), z0 = Cell(liveMin[i].z), z1 = Cell(liveMax[i].z);
+                if ((x1 - x0 + 1) * (z1 - z0 + 1) > MaxCellsPerCollider) { huge.Add(i); continue; }
+                for (long x = x0; x <= x1; x++)
+                    for (long z = z0; z <= z1; z++)
+                    {
+                        if (!grid.TryGetValue(CellKey(x, z), out List<int> list)) grid[CellKey(x, z)] = list = new List<int>();
+                        list.Add(i);
+                    }
+            }
+        }
+
+        public static void SyncTransforms() => builtFrame = -1;
+
+
+        // The colliders a query over the box [min, max] may touch, as a snapshot (game callbacks may add or destroy
+        // colliders meanwhile).
+        internal static List<Collider> Internal_Candidates(int layerMask, bool hitTriggers, PhysVec min, PhysVec max)
+        {
+            if (builtFrame != Time.frameCount || builtStructure != Structure) Rebuild();
+            stamp++;
+            var found = new List<Collider>();
+            void Consider(int i)
+            {
+                if (stamps[i] == stamp) return;
+                stamps[i] = stamp;
+                Collider c = live[i];
+                if (!PhysMath.BoxesOverlap(liveMin[i], liveMax[i], min, max) || !c.Internal_InWorld) return;
+                if (c.isTrigger && !hitTriggers) return;
+                if ((layerMask & (1 << (c.gameObject.layer & 31))) == 0) return;
+                found.Add(c);
+            }
+            double cells = (Math.Min(1e9, Cell(max.x) - (double)Cell(min.x)) + 1) * (Math.Min(1e9, Cell(max.z) - (double)Cell(min.z)) + 1);
+            if (double.IsNaN(cells) || cells > MaxCellsPerQuery)
+            {
+                for (int i = 0; i < live.Length; i++) Consider(i);
+                return found;
+            }
+            foreach (int i in huge) Consider(i);
+            for (long x = Cell(min.x); x <= Cell(max.x); x++)
+                for (long z = Cell(min.z); z <= Cell(max.z); z++)
+                    if (grid.TryGetValue(CellKey(x, z), out List<int> list))
+                        foreach (int i in list) Consider(i);
+            return found;
+        }
+
+        // The box a cast sweeps.
+        static void SweepBox(PhysVec a, PhysVec b, double radius, PhysVec direction, double maxDistance, out PhysVec min, out PhysVec max)
+        {
+            double reach = Math.Min(maxDistance, 1e7);
+            PhysVec r = new PhysVec(radius, radius, radius), d = direction * reach;
+            min = PhysVec.Min(PhysVec.Min(a, b), PhysVec.Min(a + d, b + d)) - r;
+            max = PhysVec.Max(PhysVec.Max(a, b), PhysVec.Max(a + d, b + d)) + r;
         }
 
         // The first contact of a cast with one collider. Ray and single casts skip pieces they start inside (as Unity's
@@ -161,7 +243,8 @@ namespace UnityEngine
             bool found = false;
             PhysContact best = default;
             Collider bestCollider = null;
-            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q)))
+            SweepBox(pa, pb, Math.Max(0, radius), dir, max, out PhysVec qmin, out PhysVec qmax);
+            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q), qmin, qmax))
             {
                 if (!Internal_CastCollider(c, pa, pb, Math.Max(0, radius), dir, max, false, out PhysContact contact)) continue;
                 if (!found || contact.Distance < best.Distance) { best = contact; bestCollider = c; found = true; }
@@ -177,7 +260,8 @@ namespace UnityEngine
             if (!Prepare(direction, maxDistance, out PhysVec dir, out double max)) return hits;
             PhysVec pa = new PhysVec(a), pb = new PhysVec(b);
             bool ray = radius <= 0 && (pb - pa).LengthSquared < 1e-24;
-            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q)))
+            SweepBox(pa, pb, Math.Max(0, radius), dir, max, out PhysVec qmin, out PhysVec qmax);
+            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q), qmin, qmax))
                 if (Internal_CastCollider(c, pa, pb, Math.Max(0, radius), dir, max, !ray, out PhysContact contact))
                     hits.Add(RaycastHit.Internal_From(c, contact, dir));
             hits.Sort((x, y) => x.distance.CompareTo(y.distance));
@@ -197,7 +281,7 @@ namespace UnityEngine
             PhysVec pa = new PhysVec(a), pb = new PhysVec(b);
             double r = Math.Max(0, radius);
             PhysVec min = PhysVec.Min(pa, pb) - new PhysVec(r, r, r), max = PhysVec.Max(pa, pb) + new PhysVec(r, r, r);
-            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q)))
+            foreach (Collider c in Internal_Candidates(layerMask, Internal_HitsTriggers(q), min, max))
             {
                 var candidates = new List<PhysShape>();
                 c.Internal_Candidates((lo, hi) => PhysMath.BoxesOverlap(lo, hi, min, max), candidates);

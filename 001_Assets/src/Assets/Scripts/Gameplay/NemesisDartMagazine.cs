@@ -47,7 +47,7 @@ public sealed class NemesisDartMagazine
     public bool ManualReload(float now)
     {
         Tick(now);
-        if (Ammo == 0 || Ammo >= Capacity && !Bursting) return false;
+        if (Ammo == 0 || Ammo >= Capacity) return false;
         Ammo = 0; Bursting = false; reloadAt = now + ReloadSeconds;
         return true;
     }

@@ -1,12 +1,12 @@
 using UnityEngine;
 
 /// <summary>
-/// Esfera radiactiva de la Radiactivas 16: vuela recta hasta 91 m, carga de rayos a los enemigos cercanos
+/// Esfera radiactiva de la Radiactivas 16: vuela recta hasta 91 m, lanza rayos a los enemigos de su campo
 /// y al chocar o agotar su alcance estalla, dañando y dejando sin armas (PEM) a los enemigos del radio.
 /// </summary>
 public sealed class DisruptorRound : MonoBehaviour
 {
-    public const float Speed = 38f, Range = 91f, Radius = .4f, BlastRadius = 4.5f, ArcRadius = 9f;
+    public const float Speed = 38f, Range = 91f, Radius = .4f, BlastRadius = 4.5f;
     public const int Damage = 3200;
     PracticeTarget owner;
     MechBattleRun run;
@@ -25,7 +25,8 @@ public sealed class DisruptorRound : MonoBehaviour
         if (ForjaProjectile.RenderEffects)
         {
             round.orb = RadioactiveOrbFX.Attach(go.transform);
-            round.orb.transform.localScale = Vector3.one * .25f;
+            // A media escala el campo de la esfera cubre el radio de la explosión.
+            round.orb.transform.localScale = Vector3.one * .5f;
         }
         CombatAudio.Shot(muzzle.position, go, owner.Pilot != null && owner.Pilot.IsHuman);
         return round;
@@ -55,7 +56,7 @@ public sealed class DisruptorRound : MonoBehaviour
         }
         transform.position += direction * step; traveled += step;
         if (orb != null)
-            foreach (var body in Physics.OverlapSphere(transform.position, ArcRadius, ~4, QueryTriggerInteraction.Ignore))
+            foreach (var body in Physics.OverlapSphere(transform.position, BlastRadius, ~4, QueryTriggerInteraction.Ignore))
                 if (body.GetComponentInParent<PracticeTarget>() is PracticeTarget near && near.IsTargetable && near.Team != team)
                     orb.Energize(near);
         if (traveled >= Range - .001f) Burst(transform.position);
