@@ -1,30 +1,114 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
 
-// Runs the player (stubs/Player) as its own process, the way the README starts the game, and keeps what it printed.
+// Runs the player (stubs/Player) as its own process, the way the README starts the game, and keeps what it printed
+// and the screens it showed (-screen-log). A run gets its own persistent data folder unless one is given.
 public sealed class PlayerRun
 {
     public int ExitCode;
     public string Output = "";
     public string DataPath;
+    public string Screens = "";
 
-    public static PlayerRun Start(params string[] args) => StartIn(Directory.CreateTempSubdirectory("lanratix-").FullName, args);
-
-    public static PlayerRun StartIn(string dataPath, params string[] args)
+    public sealed class Options
     {
+        public string DataPath;
+        public bool QaBuild;
+        public string Input;           // an -input script
+        public string ChatServer;      // PlayerPrefs "Lanratix.ChatServer"
+        public float QuitAfter = 120;
+        public Dictionary<string, string> Environment = new Dictionary<string, string>();
+    }
+
+    public static PlayerRun Start(params string[] args) => Run(new Options(), args);
+
+    public static PlayerRun Run(Options o, params string[] args)
+    {
+        string data = o.DataPath ?? Directory.CreateTempSubdirectory("lanratix-").FullName;
+        if (o.ChatServer != null) SetPref(data, "Lanratix.ChatServer", o.ChatServer);
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
-        info.ArgumentList.Add("-persistent-data-path");
-        info.ArgumentList.Add(dataPath);
-        foreach (string a in args) info.ArgumentList.Add(a);
+        var all = new List<string> { "-persistent-data-path", data, "-screen-log", Path.Combine(data, "screens.txt"), "-quit-after", o.QuitAfter.ToString(System.Globalization.CultureInfo.InvariantCulture) };
+        if (o.QaBuild) all.AddRange(new[] { "-company-name", "LanratixQA" });
+        if (o.Input != null)
+        {
+            string script = Path.Combine(data, "input.txt");
+            File.WriteAllText(script, o.Input);
+            all.AddRange(new[] { "-input", script });
+        }
+        all.AddRange(args);
+        foreach (string a in all) info.ArgumentList.Add(a);
+        foreach (var e in o.Environment) info.Environment[e.Key] = e.Value;
         using var process = Process.Start(info);
-        string error = "";
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) error += e.Data + "\n"; };
+        var error = new System.Text.StringBuilder();
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (error) error.AppendLine(e.Data); };
         process.BeginErrorReadLine();
         string output = process.StandardOutput.ReadToEnd();
-        if (!process.WaitForExit(600_000)) process.Kill(true);
+        if (!process.WaitForExit((int)(o.QuitAfter * 1000) + 300_000)) process.Kill(true);
         process.WaitForExit();
-        return new PlayerRun { ExitCode = process.ExitCode, Output = output + error, DataPath = dataPath };
+        string screens = Path.Combine(data, "screens.txt");
+        return new PlayerRun
+        {
+            ExitCode = process.ExitCode, Output = output + error, DataPath = data,
+            Screens = File.Exists(screens) ? File.ReadAllText(screens) : "",
+        };
+    }
+
+    // Writes one string setting into the player's PlayerPrefs file before a run.
+    public static void SetPref(string dataPath, string key, string value)
+    {
+        Directory.CreateDirectory(dataPath);
+        string file = Path.Combine(dataPath, "PlayerPrefs.json");
+        var prefs = File.Exists(file)
+            ? JsonSerializer.Deserialize<Dictionary<string, Dictionary<string, JsonElement>>>(File.ReadAllText(file))
+            : new Dictionary<string, Dictionary<string, JsonElement>>();
+        if (!prefs.ContainsKey("strings")) prefs["strings"] = new Dictionary<string, JsonElement>();
+        prefs["strings"][key] = JsonSerializer.SerializeToElement(value);
+        File.WriteAllText(file, JsonSerializer.Serialize(prefs));
+    }
+
+    public bool Logged(string text) => Output.Contains(text, StringComparison.Ordinal);
+    public bool NoException => !Output.Contains("[Exception]", StringComparison.Ordinal);
+}
+
+// The game server stand-in (stubs/GameServer) on a free chat port of this machine, for the tests that go through it.
+public sealed class GameServerProcess : IDisposable
+{
+    readonly Process process;
+    public readonly string Address;
+
+    public GameServerProcess()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        Address = "http://127.0.0.1:" + port;
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameServer.dll"));
+        info.ArgumentList.Add("--port");
+        info.ArgumentList.Add(port.ToString());
+        info.ArgumentList.Add("--worker-player");
+        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        process = Process.Start(info);
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var client = new System.Net.Http.HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try { client.GetAsync(Address + "/").Wait(); return; }
+            catch (AggregateException) { System.Threading.Thread.Sleep(100); }
+        }
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill(true);
+        process.Dispose();
     }
 }

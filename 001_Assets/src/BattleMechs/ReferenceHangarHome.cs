@@ -23,7 +23,7 @@ public class ReferenceHangarHome : MonoBehaviour {
   static bool Button(Rect r, string text, Color c, int size = 29) { return HangarActionUI.Button(r, text, c, size); }
 
   public void Draw(BeaconMode mode, HangarWorkshop host, float w, float h) {
-    if (approvedImageOnly) { HangarResponsivePresentation.Draw(mode, w, h); GUI.matrix *= Matrix4x4.Scale(new Vector3(w/1920f,h/1080f,1)); CortanaLocalChat.DrawButton(mode, GUI.enabled); return; }
+    if (approvedImageOnly) { bool prior = GUI.enabled; GUI.enabled = prior && !CortanaLocalChat.BlocksInput; HangarResponsivePresentation.Draw(mode, w, h); GUI.enabled = prior; GUI.matrix *= Matrix4x4.Scale(new Vector3(w/1920f,h/1080f,1)); CortanaLocalChat.DrawButton(mode, prior); return; }
     Matrix4x4 old = GUI.matrix; GUI.matrix = old * Matrix4x4.Scale(new Vector3(w/1920f,h/1080f,1)); Fill(new Rect(0,0,1920,1080),new Color(.035f,.052f,.08f));
     if (orbit == null) { orbit = GetComponent<HangarOrbitView>(); if (orbit == null) orbit = gameObject.AddComponent<HangarOrbitView>(); }
     if (display == null) display = GetComponent<HangarDisplayPortraits>() ?? gameObject.AddComponent<HangarDisplayPortraits>();
