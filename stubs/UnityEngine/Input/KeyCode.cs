@@ -10,8 +10,13 @@ namespace UnityEngine
         Space = 32,
         Alpha0 = 48,
         Alpha1 = 49,
+        Alpha2 = 50,     // the digits the game lacks by name are here for the player's -input scripts
+        Alpha3 = 51,
+        Alpha4 = 52,
         Alpha5 = 53,
         Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
         Alpha9 = 57,
         A = 97,
         D = 100,
