@@ -81,6 +81,7 @@ public sealed class GameServerProcess : IDisposable
 {
     readonly Process process;
     public readonly string Address;
+    public readonly string GoogleData;
 
     public GameServerProcess()
     {
@@ -95,6 +96,9 @@ public sealed class GameServerProcess : IDisposable
         info.ArgumentList.Add(port.ToString());
         info.ArgumentList.Add("--worker-player");
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        // The Google sign-in stand-in keeps its accounts in a folder of the test's own.
+        GoogleData = Directory.CreateTempSubdirectory("lanratix-google-").FullName;
+        info.Environment["LANRATIX_GOOGLE_DATA"] = GoogleData;
         process = Process.Start(info);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();

@@ -4,6 +4,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
+        Backspace = 8,   // for the player's -input scripts (IMGUI text fields take it)
         Tab = 9,
         Return = 13,
         Escape = 27,

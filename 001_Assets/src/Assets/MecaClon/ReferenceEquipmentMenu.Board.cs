@@ -40,7 +40,7 @@ public partial class ReferenceEquipmentMenu
         if(skins.IsOpen){skins.Draw(mode);return;}
         if(ShowMechTable){MechTable();return;}
         if(ShowTable){EnsureDraft();Table(Spec(Energy,Stars,Maxed));return;}
-        Header();
+        if(!Header())return;
         Navigation();
         switch(Section)
         {
@@ -78,16 +78,17 @@ public partial class ReferenceEquipmentMenu
         }
     }
 
-    void Header()
+    bool Header()
     {
         if(Button(new Rect(20,20,200,62),"‹ Volver",24,false))
         {
             skins.Close();LeaveEquipmentMenu();previousSection=-1;StoreMode=false;
-            return;
+            return false;
         }
         string title=StoreMode?"TIENDA":Section==1?"MECHS":Section==2||Section==3?"ARMAS · "+HangarWorkshop.MechName(Mech):Section==0?"RESUMEN · "+HangarWorkshop.MechName(Mech):"EQUIPAMIENTO";
         Label(new Rect(240,20,1040,62),title,30,White);
         Wallet();
+        return true;
     }
 
     // Un espacio del hangar aún cerrado se abre aquí con su experiencia y su precio.

@@ -36,7 +36,7 @@ public static class DeathAngelStats
 /// <summary>Guardián: marcha por estrellas y comprobación de su carga de prueba.</summary>
 public static class GuardianStats
 {
-    public const float StartingWalkKmh = 12f, WalkKmhPerStar = .8f;
+    const float StartingWalkKmh = 12f, WalkKmhPerStar = .8f;
     public static float WalkSpeedKmh(int stars) => StartingWalkKmh + (Mathf.Clamp(stars, 1, 6) - 1) * WalkKmhPerStar;
     // Carga de prueba: Gemelas del Guardián (12 de energía) dentro de su capacidad máxima.
     public static bool TestLoadoutFits => new HangarProfile().GuardianGemelasEnergy <= DeathAngelStats.Rank(6, true).Energy;

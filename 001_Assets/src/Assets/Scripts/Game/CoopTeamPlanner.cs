@@ -10,6 +10,7 @@ public sealed class CoopTeamPlanner : MonoBehaviour
     BeaconMode mode;
     readonly TeamPlanner[] planners = { new TeamPlanner(), new TeamPlanner() };
     readonly List<BeaconBot> scratch = new List<BeaconBot>();
+    readonly HashSet<PracticeTarget> seen = new HashSet<PracticeTarget>();
     float nextPlan, lastPlan;
 
     public static CoopTeamPlanner For(BeaconMode mode)
@@ -57,6 +58,9 @@ public sealed class CoopTeamPlanner : MonoBehaviour
             if (bot != null) scratch.Add(bot);
         }
         if (scratch.Count == 0) return;
+        seen.Clear();
+        foreach (PilotState enemy in mode.Pilots)
+            if (enemy.Team != team && enemy.Mech != null && enemy.Mech.IsTargetable && Seen(team, enemy.Mech)) seen.Add(enemy.Mech);
         var bots = new PlanBot[scratch.Count];
         for (int i = 0; i < bots.Length; i++)
         {
@@ -73,8 +77,8 @@ public sealed class CoopTeamPlanner : MonoBehaviour
             BeaconMode.Node node = mode.Nodes[b];
             int guards = 0;
             foreach (PilotState enemy in mode.Pilots)
-                if (enemy.Team != team && enemy.Mech != null && enemy.Mech.IsTargetable
-                    && Vector3.Distance(enemy.Mech.transform.position, node.position) <= mode.ActiveCaptureRadius + 10f && Seen(team, enemy.Mech))
+                if (enemy.Team != team && seen.Contains(enemy.Mech)
+                    && Vector3.Distance(enemy.Mech.transform.position, node.position) <= mode.ActiveCaptureRadius + 10f)
                     guards++;
             beacons[b] = new PlanBeacon { Pos = Flat(node.position), Contested = node.Rule.Contested, VisibleEnemies = guards,
                 Relation = node.owner == team ? BeaconRelation.Own : node.owner < 0 ? BeaconRelation.Neutral : BeaconRelation.Enemy };
@@ -108,12 +112,12 @@ public sealed class CoopTeamPlanner : MonoBehaviour
         foreach (PilotState ally in mode.Pilots)
         {
             if (ally.Team != team || ally.Mech == null || !ally.Mech.IsTargetable) continue;
-            int seen = 0;
+            int count = 0;
             foreach (PilotState enemy in mode.Pilots)
-                if (enemy.Team != team && enemy.Mech != null
+                if (enemy.Team != team && seen.Contains(enemy.Mech)
                     && Vector3.Distance(enemy.Mech.transform.position, ally.Mech.transform.position) <= awareness
-                    && BeaconBot.Sees(ally.Mech.transform.position, team, enemy.Mech)) seen++;
-            if (seen > most) { most = seen; centre = ally.Mech; }
+                    && BeaconBot.Sees(ally.Mech.transform.position, team, enemy.Mech)) count++;
+            if (count > most) { most = count; centre = ally.Mech; }
         }
         if (centre == null) return default;
         var fight = new PlanFight { Exists = true, Pos = Flat(centre.transform.position) };
@@ -123,7 +127,7 @@ public sealed class CoopTeamPlanner : MonoBehaviour
             if (mech == null || !mech.IsTargetable || Vector3.Distance(mech.transform.position, centre.transform.position) > awareness) continue;
             float strength = (float)mech.HP / Mathf.Max(1, mech.MaxHP);
             if (pilot.Team == team) fight.AllyStrength += strength;
-            else if (Seen(team, mech)) fight.EnemyStrength += strength;
+            else if (seen.Contains(mech)) fight.EnemyStrength += strength;
         }
         return fight;
     }

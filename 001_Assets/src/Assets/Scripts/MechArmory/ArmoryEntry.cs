@@ -17,7 +17,7 @@ public class ArmoryEntry
     // Armas comunes: Shotgun y Legión.
     public bool Normal => Family == ArmoryFamily.Shotgun || Family == ArmoryFamily.Legion;
     public bool Epic => IsNemesis;
-    public string Rarity => Normal ? "Común" : Epic ? "Diferente" : Family == ArmoryFamily.RocketLuncher && Energy == 6 ? "Común" : "Exclusivo";
+    string Rarity => Normal ? "Común" : Epic ? "Diferente" : Family == ArmoryFamily.RocketLuncher && Energy == 6 ? "Común" : "Exclusivo";
     public Color Accent => Normal ? new Color(.28f, .57f, .94f) : EquipmentEconomy.RarityColor(Rarity);
 
     public string FamilyName

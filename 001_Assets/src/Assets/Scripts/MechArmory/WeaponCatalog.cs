@@ -10,7 +10,7 @@ public class WeaponRankSpec
     public bool Maxed, Confirmed;
     public int DamagePerMissile, MagazineDamage, MagazineSize, Power, CadenceRPM, EquipmentLimit, PulseDamage;
     public float ReloadSeconds, OptimalRange, OptimalMinimumRange, MaximumRange, ProjectileSpeed, BlastRadius, DoubleDamageProbability, PulseRange, ShieldDamageBonus;
-    public WeaponRankSpec Copy() => (WeaponRankSpec)MemberwiseClone();
+    internal WeaponRankSpec Copy() => (WeaponRankSpec)MemberwiseClone();
 }
 
 /// <summary>Ajustes globales de daño: escala el presupuesto de daño conservando el resto de atributos.</summary>

@@ -7,7 +7,8 @@ public static class WeaponHudArtwork
 {
     static readonly Dictionary<string, Texture2D> cache = new Dictionary<string, Texture2D>();
 
-    public static string NemesisKey(int energy) => "UI/NemesisHUD" + energy;
+    /// <summary>La tarjeta Némesis usa la misma ilustración que su entrada de la armería.</summary>
+    public static string NemesisKey(int energy) => new ArmoryEntry { Family = ArmoryFamily.Nemesis, Energy = energy }.PreviewResource;
 
     public static IEnumerator Preload()
     {
