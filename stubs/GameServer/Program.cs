@@ -11,11 +11,14 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 
 static class Program
 {
+    static readonly System.Collections.Generic.List<PosixSignalRegistration> signals = new System.Collections.Generic.List<PosixSignalRegistration>();
+
     static int Main(string[] args)
     {
         int port = Option(args, "--port", 8765), battlePort = Option(args, "--battle-port", 8766);
@@ -25,6 +28,8 @@ static class Program
         var chat = Listen(port); var battle = Listen(battlePort);
         if (chat == null || battle == null) return 3;
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Battles.StopWorkers();
+        foreach (var signal in new[] { PosixSignal.SIGTERM, PosixSignal.SIGINT, PosixSignal.SIGHUP })
+            signals.Add(PosixSignalRegistration.Create(signal, _ => Battles.StopWorkers()));
         Console.WriteLine($"Servidor de juego (suplente): chat en http://127.0.0.1:{port}/ · combates en http://127.0.0.1:{battlePort}/battle" +
             (Battles.WorkerPlayer != null ? " · partidas de grupo en trabajador: " + Battles.WorkerPlayer : " · partidas de grupo en el anfitrión"));
         var battleLoop = Task.Run(() => Serve(battle, true));

@@ -1,1 +1,1 @@
-Shader "DepredadorCloak" {}
+Shader "Lanratix/DepredadorCloak" {}

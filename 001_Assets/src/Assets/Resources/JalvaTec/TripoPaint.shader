@@ -1,1 +1,1 @@
-Shader "JalvaTec/TripoPaint" {}
+Shader "Lanratix/TripoPaint" {}

@@ -1,1 +1,1 @@
-Shader "Shaders/FacadeText" {}
+Shader "Lanratix/FacadeText" {}
