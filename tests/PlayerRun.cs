@@ -82,8 +82,15 @@ public sealed class GameServerProcess : IDisposable
     readonly Process process;
     public readonly string Address;
     public readonly string GoogleData;
+    // False when the stand-in ended, e.g. because another server holds its battle port 8766.
+    public bool Running => !process.HasExited;
 
-    public GameServerProcess()
+    // What the stand-in printed (its matches, battle workers and sign-ins).
+    public string Output { get { lock (output) return output.ToString(); } }
+    readonly System.Text.StringBuilder output = new System.Text.StringBuilder();
+
+    // worker: false starts it without --worker-player, so that the party leader's game hosts party battles.
+    public GameServerProcess(bool worker = true)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -94,12 +101,17 @@ public sealed class GameServerProcess : IDisposable
         info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "GameServer.dll"));
         info.ArgumentList.Add("--port");
         info.ArgumentList.Add(port.ToString());
-        info.ArgumentList.Add("--worker-player");
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        if (worker)
+        {
+            info.ArgumentList.Add("--worker-player");
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Player.dll"));
+        }
         // The Google sign-in stand-in keeps its accounts in a folder of the test's own.
         GoogleData = Directory.CreateTempSubdirectory("lanratix-google-").FullName;
         info.Environment["LANRATIX_GOOGLE_DATA"] = GoogleData;
         process = Process.Start(info);
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         using var client = new System.Net.Http.HttpClient();
