@@ -8,7 +8,7 @@ public sealed class NemesisRevolverVisual : MonoBehaviour
 {
     public Transform Cylinder;
     public Transform[] Chambers;
-    public float Radius = .09f;
+    const float Radius = .09f;
     GameObject[] darts;
     int next;
 

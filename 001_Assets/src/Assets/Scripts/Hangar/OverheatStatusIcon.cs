@@ -12,8 +12,6 @@ public sealed class OverheatStatusIcon : MonoBehaviour
     float remoteUntil;
     int deployment;
 
-    public bool IsVisible => icon != null && icon.gameObject.activeSelf;
-
     public static OverheatStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;

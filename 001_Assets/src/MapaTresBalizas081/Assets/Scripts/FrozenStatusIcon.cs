@@ -10,8 +10,6 @@ public sealed class FrozenStatusIcon : MonoBehaviour
     bool remote, remoteFrozen;
     int deployment;
 
-    public bool IsVisible => icon != null && icon.gameObject.activeSelf;
-
     public static FrozenStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;

@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>Color de los arcos de la mira moderna: listo con el color de la familia, gris al recargar.</summary>
 public static class WeaponSightState
 {
-    public static readonly Color Reloading = new Color(.30f, .34f, .38f, .9f), Empty = new Color(.16f, .18f, .2f, .35f);
+    static readonly Color Reloading = new Color(.30f, .34f, .38f, .9f), Empty = new Color(.16f, .18f, .2f, .35f);
 
     public static Color ColorFor(bool installed, bool ready, Color readyColor) =>
         !installed ? Empty : ready ? readyColor : Reloading;

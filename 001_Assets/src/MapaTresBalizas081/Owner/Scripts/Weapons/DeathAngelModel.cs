@@ -12,7 +12,7 @@ public static class DeathAngelModel
         visual.transform.localPosition = Vector3.down * 2.25f;
         var body = AngelEspectroR7Model.InstantiateBody(visual.transform);
         visual.AddComponent<HoverMotion>().StabilizeAimPitch = true;
-        AngelBackTurbine.Build(visual.transform, body.GetComponentInChildren<MeshFilter>());
+        AngelBackTurbine.Build(visual.transform, body.GetComponentInChildren<MeshFilter>(true));
         // Interim three-limb pose.
         visual.AddComponent<JalvaTecPose>();
 
