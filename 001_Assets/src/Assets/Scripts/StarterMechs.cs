@@ -7,7 +7,7 @@ public static float RadarRange(int stars)=>60+(Mathf.Clamp(stars,1,6)-1)*4;
 public static string Currency(int slot)=>slot==12?"gold":slot==MechRoster.Depredador||slot==8||slot==CometaFlight.Slot||slot==12?"silver":"copper";
 public static int Price(int slot,int next)=>slot==12?EquipmentEconomy.UpgradePrice(next,0):(slot==MechRoster.Depredador||slot==8||slot==CometaFlight.Slot||slot==12?Silver:Copper)[Mathf.Clamp(next,1,6)-1];
 public static int Forge(int slot,int next)=>slot==12?EquipmentEconomy.UpgradeForge(next,0,6):next==6?(slot==MechRoster.Depredador||slot==8||slot==CometaFlight.Slot||slot==12?EpicForge:NormalForge)[5]:0;
-public static string UpgradeLabel(int slot,int next)=>Price(slot,next)+" "+(slot==MechRoster.Depredador||slot==8||slot==CometaFlight.Slot||slot==12?"Pulsos":"Ferrones")+EquipmentEconomy.ForgeLabel(Forge(slot,next));
+public static string UpgradeLabel(int slot,int next)=>Price(slot,next)+" "+(slot==12?"Lanratixes":slot==MechRoster.Depredador||slot==8||slot==CometaFlight.Slot||slot==12?"Pulsos":"Ferrones")+EquipmentEconomy.ForgeLabel(Forge(slot,next));
 public static bool CanUpgrade(HangarProfile p,int slot,int next)=>next>=2&&next<=6&&p.Balance(Currency(slot))>=Price(slot,next)&&!(p.Balance("forge")<Forge(slot,next));
 public static bool SpendUpgrade(HangarProfile p,int slot,int next)=>CanUpgrade(p,slot,next)&&p.TrySpend(Currency(slot),Price(slot,next))&&p.TrySpend("forge",Forge(slot,next));}
 public sealed class StarterMechsSmokeCheck:MonoBehaviour{string output;int checks;readonly List<string>errors=new List<string>();const BindingFlags Private=BindingFlags.Instance|BindingFlags.NonPublic;
