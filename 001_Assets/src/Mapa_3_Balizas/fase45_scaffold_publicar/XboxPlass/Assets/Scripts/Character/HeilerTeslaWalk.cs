@@ -65,7 +65,8 @@ public sealed class LegacyWalkRig
         if (target != null && !target.IsAlive) return;
         float dt = Mathf.Max(.0001f, Time.deltaTime), blend = 1 - Mathf.Exp(-12 * dt);
         bool walking = (target == null || !target.IsStunned) && (owner.GetComponent<MechFallMotion>()?.AirSeconds ?? 0) <= .12f;
-        weight = Mathf.Lerp(weight, walking ? Mathf.Clamp01(delta.magnitude / dt / 1.5f) : 0, blend);
+        // Camina a plena zancada en cuanto avanza; la cadencia la marca la distancia, no el cuadro.
+        weight = Mathf.Lerp(weight, walking && delta.magnitude / dt > .05f ? 1 : 0, blend);
         phase += delta.magnitude * cycle * (Vector3.Dot(delta, owner.forward) < -.001f ? -1 : 1);
         float torso = aim != null ? MechDrive.TorsoYaw(owner.eulerAngles.y, aim.eulerAngles.y) : 0;
         float counter = -HumanoidGait.PelvisAngles(phase, weight).y * pelvisGain * .55f * Mathf.Max(0, Mathf.Cos(torso * Mathf.Deg2Rad));
