@@ -118,7 +118,7 @@ namespace UnityEngine
                 if (asset is Mesh mesh && mesh.normals.Length != mesh.vertexCount) mesh.RecalculateNormals();
             }
             if (asset == null) return null;
-            asset.name = name;
+            if (!(asset is Shader)) asset.name = name;   // a shader keeps the name its file declares
             cache[file] = asset;
             return asset;
         }

@@ -60,7 +60,7 @@ public static class WeaponCatalog
             Family = "Gemelas", Type = "Misil guiado", Rarity = "Exclusivo", Energy = energy, Stars = stars, Maxed = maxed,
             Confirmed = HasEnergy(energy), MagazineSize = 2, MagazineDamage = magazine, DamagePerMissile = magazine / 2,
             Power = Power(magazine, GemelasWeapon.Reload), ReloadSeconds = GemelasWeapon.Reload, CadenceRPM = 120,
-            OptimalRange = GemelasRange, MaximumRange = GemelasRange, ProjectileSpeed = 60f, BlastRadius = 0f,
+            OptimalRange = GemelasRange, MaximumRange = GemelasRange, ProjectileSpeed = GemelasHoming.FlightSpeed, BlastRadius = 0f,
             DoubleDamageProbability = .05f + .01f * (stars - 1) + (maxed ? .05f : 0f), EquipmentLimit = 2,
             Source = "Gemelas: 90% del presupuesto de Star Breaker repartido en dos estrellas."
         };
