@@ -28,35 +28,8 @@ public sealed class FrozenStatusIcon : MonoBehaviour
 
     void Awake() => actor = GetComponent<PracticeTarget>();
 
-    void Create()
-    {
-        if (sharedMaterial == null)
-        {
-            var texture = Resources.Load<Texture2D>("FrozenIndicator/FrozenBlue");
-            var shader = Resources.Load<Shader>("OverheatIndicator/OverheatStatus");
-            if (texture == null || shader == null) return;
-            sharedMaterial = new Material(shader) { mainTexture = texture };
-        }
-        if (sharedMesh == null)
-        {
-            sharedMesh = new Mesh { name = "Congelación · indicador compartido" };
-            sharedMesh.vertices = new[] { new Vector3(-.5f, -.5f, 0), new Vector3(.5f, -.5f, 0), new Vector3(.5f, .5f, 0), new Vector3(-.5f, .5f, 0) };
-            sharedMesh.uv = new[] { Vector2.zero, Vector2.right, Vector2.one, Vector2.up };
-            sharedMesh.triangles = new[] { 0, 2, 1, 0, 3, 2 };
-            sharedMesh.RecalculateBounds();
-            sharedMesh.UploadMeshData(true);
-        }
-        var go = new GameObject("Indicador congelación azul") { layer = 2 };
-        icon = go.transform;
-        icon.SetParent(transform, false);
-        icon.localScale = Vector3.one * 1.05f;
-        go.AddComponent<MeshFilter>().sharedMesh = sharedMesh;
-        var renderer = go.AddComponent<MeshRenderer>();
-        renderer.sharedMaterial = sharedMaterial;
-        renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        renderer.receiveShadows = false;
-        MechStatusIconLayout.Register(actor, MechStatusKind.Frozen, icon);
-    }
+    void Create() => icon = StatusIconQuad.Create(actor, MechStatusKind.Frozen, "FrozenIndicator/FrozenBlue",
+        "Congelación · indicador compartido", "Indicador congelación azul", ref sharedMesh, ref sharedMaterial);
 
     void LateUpdate()
     {
