@@ -8,6 +8,7 @@
 //     back; 410 once the match is closed.
 //   --worker-player <Player.dll>: party battles are then simulated by a battle worker that this server starts
 //     (the player run with -lanratix-battle-worker; its match is written to its standard input as one JSON line).
+//     So are the solo battles of shared-battle test pilots (identity "QA-<name>", the game's -lanratix-qa-pilot).
 using System;
 using System.IO;
 using System.Net;

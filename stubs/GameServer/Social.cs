@@ -118,8 +118,11 @@ static class Social
             case "solo_start":
                 if (party != null && party.Members.Count > 1) return "Estás en un grupo: el líder inicia la partida.";
                 if (map < 0 || map >= MapNames.Length) return "Mapa desconocido.";
+                // A shared-battle test pilot (the game's -lanratix-qa-pilot, identity "QA-<name>") plays its solo battle
+                // as a guest of the battle worker, where its QA options act; every other solo battle is hosted by its game.
+                bool worker = Battles.WorkerPlayer != null && pilot.Identity != null && pilot.Identity.StartsWith("QA-");
                 if (pilot.Solo == null || pilot.Solo.Closed)
-                    pilot.Solo = Battles.Create(map <= 6 ? "beacons" : "elimination", map, new[] { pilot.Code }, pilot.Code, false);
+                    pilot.Solo = Battles.Create(map <= 6 ? "beacons" : "elimination", map, new[] { pilot.Code }, pilot.Code, worker);
                 return null;
             case "invite":
                 if (other == null || other == pilot || pilot.Friends.Contains(other.Code)) return null;
