@@ -98,4 +98,14 @@ public static class BallDashFlame
         jetRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         return root.transform;
     }
+
+    /// <summary>Enciende o apaga una llamarada creada con <see cref="Create"/>: sus mallas y su chorro de partículas.</summary>
+    public static void Show(Renderer[] flameRenderers, ParticleSystem flameParticles, bool visible)
+    {
+        if (flameRenderers == null) return;
+        foreach (var renderer in flameRenderers) renderer.enabled = visible;
+        if (flameParticles == null) return;
+        if (visible && !flameParticles.isPlaying) flameParticles.Play();
+        else if (!visible && flameParticles.isPlaying) flameParticles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
+    }
 }

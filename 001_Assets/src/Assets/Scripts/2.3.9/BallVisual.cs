@@ -71,13 +71,6 @@ public sealed class BallVisual : MonoBehaviour
         }
     }
 
-    void SetFlame(bool visible)
-    {
-        if (flameRenderers == null) return;
-        foreach (var renderer in flameRenderers) renderer.enabled = visible;
-        if (flameParticles == null) return;
-        if (visible && !flameParticles.isPlaying) flameParticles.Play();
-        else if (!visible && flameParticles.isPlaying) flameParticles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-    }
+    void SetFlame(bool visible) => BallDashFlame.Show(flameRenderers, flameParticles, visible);
     void OnDisable() => SetFlame(false);
 }

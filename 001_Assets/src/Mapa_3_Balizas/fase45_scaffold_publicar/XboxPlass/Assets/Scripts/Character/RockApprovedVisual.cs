@@ -48,13 +48,6 @@ public sealed class RockApprovedVisual : MonoBehaviour
         flame.rotation = Quaternion.LookRotation(-direction, Vector3.up);
     }
 
-    void SetFlame(bool visible)
-    {
-        if (flameRenderers == null) return;
-        foreach (var renderer in flameRenderers) renderer.enabled = visible;
-        if (flameParticles == null) return;
-        if (visible && !flameParticles.isPlaying) flameParticles.Play();
-        else if (!visible && flameParticles.isPlaying) flameParticles.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
-    }
+    void SetFlame(bool visible) => BallDashFlame.Show(flameRenderers, flameParticles, visible);
     void OnDisable() => SetFlame(false);
 }
