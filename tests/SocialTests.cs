@@ -107,7 +107,8 @@ public class SocialTests
     // G17: a party's battle on a server started with --worker-player is simulated by the battle worker it starts (the
     // game with -lanratix-battle-worker). The two party members are clients of this test speaking the game's battle
     // exchange (ready with a starter hangar, then inputs); the worker's snapshots reach both. A match lasts 420 s:
-    // the test follows it from the worker's start through its first snapshots, not to its result.
+    // the test follows it from the worker's start through its first snapshots and the leader's party_finish, not to its
+    // result.
     [Fact]
     public void TheBattleWorkerSimulatesAPartyMatchAndItsSnapshotsReachTheClients()
     {
@@ -185,6 +186,16 @@ public class SocialTests
         foreach (string line in new[] { $"[SERVIDOR] Partida {match} · mapa 0 · 2 pilotos", "[SERVIDOR] Partida preparada",
             "[SERVIDOR] Partida iniciada: simulando", "[SERVIDOR] Desplegado Uno con DEPREDADOR", "[SERVIDOR] Desplegado Dos con DEPREDADOR" })
             Assert.Contains(line, output);
+        // Uno, the leader, goes back to the hangar (party_finish) before the verdict: a worker match ends when its worker
+        // ends, so the match stays open (Dos still exchanges with it); the worker, mid-battle, does not end by itself, so
+        // the server closes the match and kills it once its bounded wait is over.
+        uno.Poll("party_finish");
+        var open = new JsonObject { ["match_id"] = match };
+        Assert.True(dos.Battle(open) != null, "the match closed at party_finish\n" + Diagnostics());
+        string closed = $"Partida {match} cerrada: fin de la partida de grupo; el trabajador no terminó en 10 s";
+        deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!server.Output.Contains(closed) && DateTime.UtcNow < deadline) Thread.Sleep(250);
+        Assert.True(server.Output.Contains(closed) && dos.Battle(open) == null, Diagnostics());
     }
 
     // The shared run of G12, G13 and G9.

@@ -19,7 +19,8 @@ sealed class Match
     public readonly HashSet<string> Ready = new HashSet<string>();
     public readonly Dictionary<string, (JsonObject value, int sequence, bool delivered)> Inputs = new Dictionary<string, (JsonObject, int, bool)>();
     public string Snapshot;
-    public DateTime Created = DateTime.UtcNow, LastSnapshot, AllReadyAt;
+    public DateTime Created = DateTime.UtcNow, LastSnapshot, AllReadyAt, FinishAsked;
+    public string FinishReason;
     public bool ResultSeen;
     public Process Worker;
     public bool AllReady => Players.All(Ready.Contains);
@@ -33,6 +34,8 @@ static class Battles
     static readonly string[] Held = { "fireLeft", "fireRight", "abilityPressed", "reloadLeft", "reloadRight" };
     static int next;
     static readonly Timer sweeper = new Timer(_ => Sweep(), null, 5000, 5000);
+    // A worker ends by itself 6 s after the verdict (DedicatedBattleWorker.ResultSeconds); past this it is killed.
+    static readonly TimeSpan WorkerGrace = TimeSpan.FromSeconds(10);
 
     public static Match Create(string mode, int map, string[] players, string host, bool dedicated)
     {
@@ -58,12 +61,30 @@ static class Battles
         }
     }
 
+    // The end of a match that its players asked for (party_finish). A worker match ends when its worker ends: it stays
+    // open (its guests still get its last states) until the worker has ended by itself, and is closed, killing the
+    // worker, only if it has not after WorkerGrace.
+    public static void Finish(Match match, string reason)
+    {
+        lock (Social.Gate)
+        {
+            if (match == null || match.Closed || match.FinishAsked != default) return;
+            bool running;
+            try { running = match.Worker != null && !match.Worker.HasExited; } catch (Exception) { running = false; }
+            if (!running) { Close(match, reason); return; }
+            match.FinishAsked = DateTime.UtcNow; match.FinishReason = reason;
+            Console.WriteLine($"Partida {match.Id}: {reason}, esperando a que su trabajador termine");
+        }
+    }
+
     static void Sweep()
     {
         lock (Social.Gate)
             foreach (Match match in matches.Values.Where(m => !m.Closed).ToList())
             {
-                if (match.Tick >= 0 && DateTime.UtcNow - match.LastSnapshot > TimeSpan.FromSeconds(90)) Close(match, "sin estados durante 90 s");
+                if (match.FinishAsked != default && DateTime.UtcNow - match.FinishAsked > WorkerGrace)
+                    Close(match, $"{match.FinishReason}; el trabajador no terminó en {WorkerGrace.TotalSeconds} s");
+                else if (match.Tick >= 0 && DateTime.UtcNow - match.LastSnapshot > TimeSpan.FromSeconds(90)) Close(match, "sin estados durante 90 s");
                 else if (match.Tick < 0 && DateTime.UtcNow - match.Created > TimeSpan.FromMinutes(5)) Close(match, "no empezó en 5 minutos");
             }
     }

@@ -173,8 +173,17 @@ static class Social
                 if (party.Messages.Count > 60) party.Messages.RemoveAt(0);
                 return null;
             case "party_finish":
-                if (party?.Match != null && (leader || party.Match.Closed)) { Battles.Close(party.Match, "fin de la partida de grupo"); party.Match = null; }
-                if (pilot.Solo != null) { Battles.Close(pilot.Solo, "fin de la partida individual"); pilot.Solo = null; }
+                // A match on a worker stays the party's (or the pilot's) until its worker has ended (Battles.Finish).
+                if (party?.Match != null && (leader || party.Match.Closed))
+                {
+                    Battles.Finish(party.Match, "fin de la partida de grupo");
+                    if (party.Match is { Closed: true }) party.Match = null;
+                }
+                if (pilot.Solo != null)
+                {
+                    Battles.Finish(pilot.Solo, "fin de la partida individual");
+                    if (pilot.Solo is { Closed: true }) pilot.Solo = null;
+                }
                 return null;
         }
         return null;
