@@ -47,6 +47,19 @@ public class MapTests
             Assert.True(maps.TrySpawn(0, 0, null, null, out Vector3 blue) && maps.TrySpawn(1, 0, null, null, out Vector3 red) && Vector3.Distance(blue, red) > 40,
                 maps.MapName + ": sin bases enfrentadas");
             if (beacons.Length > 0) Assert.True(maps.TrySpawn(0, 1, null, beacons[0], out _), maps.MapName + ": sin sitio junto a la baliza A");
+            // The map holds a mech in: a mech's controller (ArenaPrototype's) driven from its base towards each side, with
+            // gravity, stops at the map's edge standing on the ground instead of falling off.
+            foreach (Vector3 outward in new[] { Vector3.right, Vector3.left, Vector3.forward, Vector3.back })
+            {
+                var mech = new GameObject("Mech").AddComponent<CharacterController>();
+                mech.height = 3.7f; mech.center = new Vector3(0, 1.85f, 0); mech.radius = .85f; mech.stepOffset = .35f;
+                mech.transform.position = blue;
+                Physics.SyncTransforms();
+                for (int step = 0; step < 300; step++) mech.Move(outward * 1.5f + Vector3.down * 2f);
+                Vector3 end = mech.transform.position;
+                Assert.True(mech.isGrounded && Mathf.Abs(end.x) < 125 && Mathf.Abs(end.z) < 105, $"{maps.MapName}: {outward} → {end}");
+                UnityEngine.Object.DestroyImmediate(mech.gameObject);
+            }
         }
     }
 
