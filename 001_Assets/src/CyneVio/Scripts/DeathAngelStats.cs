@@ -27,7 +27,7 @@ public static class DeathAngelStats
         int i = maximum ? 6 : s - 1;
         return new DeathAngelRank
         {
-            Stars = s, Maxed = maximum, HP = HP[i], Energy = Energy[i], SpeedKmh = MechSpeedTrial.Kmh(21.6f),
+            Stars = s, Maxed = maximum, HP = HP[i], Energy = Energy[i], SpeedKmh = MechSpeedTrial.Kmh(18f),
             Power = Mathf.RoundToInt(HP[i] / 100f), Recharge = 15f, Duration = 15f, Invulnerability = Invulnerability[i]
         };
     }
