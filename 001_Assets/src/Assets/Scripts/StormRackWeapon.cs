@@ -137,7 +137,7 @@ public sealed class StormSequenceSmokeCheck : MonoBehaviour
         p.PreviewSide(0,0,null);sides.Configure(0);yield return new WaitForSeconds(.6f);
         Check(Shots(owner).All(m=>baseline.Contains(m)),"Cambiar de arma deja ráfaga pendiente");
         Destroy(owner.gameObject);
-        var legacy=Owner(new Vector3(15100,100,15000),out var legacyTurret);legacy.Pilot.Profile.StormSlots[0]=true;legacy.Pilot.Profile.StormCopies[0]=2;
+        var legacy=Owner(new Vector3(15100,100,15000),out var legacyTurret);legacy.Pilot.Profile.StormCopies[0]=2;
         var rack=legacy.gameObject.AddComponent<StormRackWeapon>();rack.Initialize(legacyTurret);rack.Configure(0);Check(rack.Copies==2,"Preparación de dos lanzadores heredados");
         baseline=new System.Collections.Generic.HashSet<StormMissile>(Shots(legacy).Select(m=>m));found=new System.Collections.Generic.Dictionary<StormMissile,int>();
         rack.Fire(true,true,new Ray(legacyTurret.position,Vector3.forward));Track(legacy,baseline,found);
