@@ -53,8 +53,6 @@ public static class LanratixWalletMenu
         if (GUI.Button(strip, new GUIContent("", "Cartera y recompensa diaria"), GUIStyle.none)) IsOpen = true;
     }
 
-    public static void Close() { IsOpen = false; }
-
     /// <summary>La ventana se pinta por encima del hangar, en su propio OnGUI.</summary>
     public sealed class Panel : MonoBehaviour
     {
