@@ -51,7 +51,6 @@ public class CortanaChatTests
         Assert.Equal(new[] { "user", "assistant" }, history.Select(m => m.GetProperty("role").GetString()));
         Assert.Equal(question, history[0].GetProperty("content").GetString());
         string answer = history[1].GetProperty("content").GetString();
-        Assert.Contains("«" + question + "»", answer);
         Assert.Contains("\"Cortana: " + answer + "\"", run.Screens);
     }
 

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Text.Json;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
@@ -23,13 +20,7 @@ public class EconomyTests
     // The engine's Resources as the player sets them up, so that EquipmentEconomy reads Resources/EquipmentOffers.json.
     static void StartEngine()
     {
-        if (Resources.Load<TextAsset>("EquipmentOffers") == null)
-        {
-            string root = Assembly.Load("Player").GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProjectRoot").Value;
-            JsonElement settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "player-settings.json"))).RootElement;
-            Resources.Initialize(settings.GetProperty("gameTrees").EnumerateArray()
-                .SelectMany(t => Directory.EnumerateDirectories(Path.Combine(root, t.GetString()), "Resources", SearchOption.AllDirectories)));
-        }
+        PlayerRun.SetUpResources();
         Assert.True(EquipmentEconomy.Offers.Mechs != null, "EquipmentEconomy read its offers before the Resources were set up");
     }
 

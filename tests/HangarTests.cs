@@ -181,11 +181,7 @@ public class HangarTests
             PlayerPrefs.Internal_Reload();
             PlayerPrefs.SetString("Lanratix.ChatServer", "http://127.0.0.1:9");
             // As the player starts: the game's Resources folders, input devices, the graphics hook, scene 0.
-            string root = Assembly.Load("Player").GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProjectRoot").Value;
-            JsonElement settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "player-settings.json"))).RootElement;
-            if (UnityEngine.Resources.Load<TextAsset>("EquipmentOffers") == null)   // not yet indexed in this process
-                UnityEngine.Resources.Initialize(settings.GetProperty("gameTrees").EnumerateArray()
-                    .SelectMany(t => Directory.EnumerateDirectories(Path.Combine(root, t.GetString()), "Resources", SearchOption.AllDirectories)));
+            PlayerRun.SetUpResources();
             InputHost.Init();
             GameGraphics.Initialize();
             UnityEngine.SceneManagement.SceneManager.ResetForLoad();

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -63,11 +62,8 @@ public class MapTests
     {
         if (engineStarted) return;
         engineStarted = true;
-        string root = Assembly.Load("Player").GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProjectRoot").Value;
-        JsonElement settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "player-settings.json"))).RootElement;
         UnityEngine.Application.PersistentPath = Directory.CreateTempSubdirectory("lanratix-maps-").FullName;
-        UnityEngine.Resources.Initialize(settings.GetProperty("gameTrees").EnumerateArray()
-            .SelectMany(t => Directory.EnumerateDirectories(Path.Combine(root, t.GetString()), "Resources", SearchOption.AllDirectories)));
+        PlayerRun.SetUpResources();
         GameGraphics.Initialize();
     }
 

@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text.Json;
 
 // Runs the player (stubs/Player) as its own process, the way the README starts the game, and keeps what it printed
@@ -70,6 +72,16 @@ public sealed class PlayerRun
         if (!prefs.ContainsKey("strings")) prefs["strings"] = new Dictionary<string, JsonElement>();
         prefs["strings"][key] = JsonSerializer.SerializeToElement(value);
         File.WriteAllText(file, JsonSerializer.Serialize(prefs));
+    }
+
+    // The engine's Resources in this process as the player sets them up: the Resources folders of the game's trees (once).
+    public static void SetUpResources()
+    {
+        if (UnityEngine.Resources.Load<UnityEngine.TextAsset>("EquipmentOffers") != null) return;
+        string root = Assembly.Load("Player").GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ProjectRoot").Value;
+        JsonElement settings = JsonDocument.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "player-settings.json"))).RootElement;
+        UnityEngine.Resources.Initialize(settings.GetProperty("gameTrees").EnumerateArray()
+            .SelectMany(t => Directory.EnumerateDirectories(Path.Combine(root, t.GetString()), "Resources", SearchOption.AllDirectories)));
     }
 
     public bool Logged(string text) => Output.Contains(text, StringComparison.Ordinal);

@@ -131,18 +131,21 @@ public class ShopTests
     [Fact]
     public void TheEquipmentMatrixCheckRunsToItsReportAndQuits()
     {
-        // The check reports FAIL on this build for reasons in the first commit's content rules (retired families and mechs
-        // are refused where it expects them accepted), so only its run is asserted: every pair of the catalogue on every
-        // mech and star was tried, the report was written and the game quit with the report's code.
+        // The check reports FAIL on this build: it expects every family accepted, and the first commit retires the Gemelas,
+        // so its first 100 errors (all it keeps) are the Ángel's refused Gemelas. The number of checks is what the equipment
+        // rules decide: each accepted first side adds three checks and each accepted pair one more, so a broken capacity,
+        // retirement or same-weapon rule changes it.
         string folder = Directory.CreateTempSubdirectory("lanratix-matrix-").FullName, report = Path.Combine(folder, "matrix.txt");
         var clock = Stopwatch.StartNew();
         PlayerRun run = PlayerRun.Run(new PlayerRun.Options { DataPath = Path.Combine(folder, "data"), QuitAfter = 240 },
             "-lanratix-equipment-matrix", report);
         Assert.True(File.Exists(report), run.Output);
         string[] lines = File.ReadAllLines(report);
-        Assert.Contains(lines[0], new[] { "PASS", "FAIL" });
-        Assert.True(run.ExitCode == (lines[0] == "PASS" ? 0 : 1) && clock.Elapsed.TotalSeconds < 240, run.ExitCode + " after " + clock.Elapsed);
+        Assert.True(lines[0] == "FAIL" && run.ExitCode == 1 && clock.Elapsed.TotalSeconds < 240, run.ExitCode + " after " + clock.Elapsed);
         int entries = ArmorySearch.Entries().Count;
         Assert.Contains("Pares: " + MechRoster.Catalogue.Length * 6 * entries * entries, lines);
+        Assert.Contains("Comprobaciones: 190051", lines);
+        Assert.Contains("Errores: 100", lines);
+        Assert.All(lines[5..], e => Assert.Matches(@"^Primera: 0/1 Gemelas (6|8) \+ .+ Este equipo fue retirado del catalogo\.$", e));
     }
 }

@@ -1,18 +1,9 @@
 using System.IO;
 using Xunit;
 
-// G1, Q-solo and Q-shared: the game from the player's start.
+// Q-solo and Q-shared: the game from the player's start (G1, the start to the sign-in gate, is HangarTests' G2 run).
 public class StartTests
 {
-    [Fact]
-    public void TheNormalBuildStartsToTheSignInGateOfTheHangar()
-    {
-        PlayerRun run = PlayerRun.Run(new PlayerRun.Options { QuitAfter = 25 });
-        Assert.True(run.ExitCode == 0, run.Output);
-        Assert.True(run.NoException, run.Output);
-        Assert.Contains("Continuar con Google", run.Screens);
-    }
-
     [Fact]
     public void TheQaSoloBattleMovesTheMechAndTheBots()
     {
