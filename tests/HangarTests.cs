@@ -170,6 +170,7 @@ public class HangarTests
     // G11, results part. A beacon match lasts 420 s, too long for CI: a QA-build battle (the local battle path) runs in
     // this process from the player's scene 0, its match clock is moved to its last second and the game's own Update
     // ends it by beacons; then the verdict, MatchResultsView with ranking, podium and rewards, and the rewards saved.
+    // Before that, G10's redeploy: a pilot with two mechs loses one and redeploys the other at a beacon the team holds.
     [Fact]
     public void AFinishedBattleShowsTheRankingAndTheRewardsAndSavesThem()
     {
@@ -186,6 +187,14 @@ public class HangarTests
             if (UnityEngine.Resources.Load<TextAsset>("EquipmentOffers") == null)   // not yet indexed in this process
                 UnityEngine.Resources.Initialize(settings.GetProperty("gameTrees").EnumerateArray()
                     .SelectMany(t => Directory.EnumerateDirectories(Path.Combine(root, t.GetString()), "Resources", SearchOption.AllDirectories)));
+            // A pilot owning the Depredador and the Pionero (with a Star Breaker 6), both placed in the hangar.
+            var profile = new HangarProfile { Credits = 10_000, Experience = 600 };
+            profile.AddCurrency("gold", 1000);
+            profile.Normalize();
+            Assert.True(profile.BuyMech(MechRoster.Pionero) && profile.TryUnlock() && profile.BuyStorm(6));
+            profile = profile.WithMechAt(1, MechRoster.Pionero);
+            Assert.True(profile.EquipSide(MechRoster.Pionero, 0, new ArmoryEntry { Family = ArmoryFamily.StarBreaker, Energy = 6 }, out string equipped), equipped);
+            PlayerPrefs.SetString("Lanratix.Hangar", JsonUtility.ToJson(profile));
             InputHost.Init();
             GameGraphics.Initialize();
             UnityEngine.SceneManagement.SceneManager.ResetForLoad();
@@ -198,6 +207,23 @@ public class HangarTests
             mode.BeginHangarBattle(slot);
             mode.EntryIntro?.Skip();
             Assert.True(Frames(40, () => { mode.ChooseInitialMech(slot); return mode.IsBattleActive; }), "the battle did not start");
+
+            // Issue 18, redeploy: the mech is lost while the team holds a beacon; on "ELIGE MECH Y PUNTO EN EL MAPA" a click on
+            // beacon A before a card is chosen (a disabled button) leaves the cards working: the reserve card, then the held
+            // beacon, with the player's -input actions, and the reserve mech deploys at that beacon.
+            Assert.True(Frames(60, () => mode.Nodes.Exists(n => n.owner == mode.Human.Team)), "the team holds no beacon");
+            mode.Human.Mech.Damage(100_000);
+            int reserve = slot == MechRoster.Pionero ? MechRoster.Depredador : MechRoster.Pionero;
+            Assert.True(Frames(10, () => mode.CanDeployHuman(reserve) && Texts().Contains("ELIGE MECH Y PUNTO EN EL MAPA")), "no redeployment panel");
+            Play(folder, "click A");
+            Rect lost = IMGUIHost.LastFrameControls.Single(c => c.Text == "DESTRUIDO").Rect;
+            Rect card = IMGUIHost.LastFrameControls.Single(c => c.Kind == "Button" && c.Text == "" && c.Rect.height > 200 && !c.Rect.Contains(lost.center)).Rect;
+            Play(folder, FormattableString.Invariant($"mouse move {card.center.x} {card.center.y}\nmouse down 0\nmouse up 0"));
+            BeaconMode.Node held = mode.Nodes.Find(n => n.owner == mode.Human.Team);
+            Play(folder, "click " + held.name);
+            Assert.True(mode.Human.Mech.IsAlive && mode.Human.CurrentSlot == reserve, "not redeployed: " + string.Join(" | ", Texts()));
+            Assert.Contains(Texts(), t => t.EndsWith(": desplegando en baliza " + held.name));
+            Assert.True(Vector3.Distance(mode.Human.Mech.transform.position, held.position) < 12, "deployed away from beacon " + held.name);
             FieldInfo start = typeof(BeaconMode).GetField("start", BindingFlags.NonPublic | BindingFlags.Instance) ?? throw new MissingFieldException("BeaconMode.start");
             start.SetValue(mode, Time.time - BeaconMode.MatchSeconds + 1);   // the match began 419 s ago
             Assert.True(Frames(20, () => mode.Finished), "the match clock ran out without an end");
@@ -235,6 +261,19 @@ public class HangarTests
             System.Threading.Thread.Sleep(15);
         }
         return false;
+    }
+
+    // Runs -input actions (all at once, as lines at 0 s) through the player's InputScript for a few frames.
+    static void Play(string folder, string actions)
+    {
+        string script = Path.Combine(folder, "input.txt");
+        File.WriteAllText(script, string.Concat(actions.Split('\n').Select(a => "0 " + a + "\n")));
+        var input = new InputScript(script);
+        for (int i = 0; i < 4; i++)
+        {
+            input.Feed(0);
+            Engine.RunFrame();
+        }
     }
 
     static string[] Texts() => IMGUIHost.LastFrameControls.Select(c => c.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
