@@ -74,7 +74,7 @@ static class Battles
         string folder = Path.Combine(Path.GetTempPath(), "lanratix-worker-" + match.Id);
         Directory.CreateDirectory(folder);
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        foreach (string arg in new[] { WorkerPlayer, "-batchmode", "-persistent-data-path", folder, "-quit-after", "1800", "-lanratix-battle-worker" })
+        foreach (string arg in new[] { WorkerPlayer, "-batchmode", "-nographics", "-persistent-data-path", folder, "-quit-after", "1800", "-lanratix-battle-worker" })
             start.ArgumentList.Add(arg);
         var roster = new JsonArray(match.Players.Select(code => (JsonNode)new JsonObject
             { ["code"] = code, ["name"] = Social.ByCode.TryGetValue(code, out Pilot p) ? p.Name : code }).ToArray());
