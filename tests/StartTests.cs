@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Q-solo and Q-shared: the game from the player's start (G1, the start to the sign-in gate, is HangarTests' G2 run).
+// Q-solo, Q-pooling and Q-shared: the game from the player's start (G1, the start to the sign-in gate, is HangarTests' G2 run).
 public class StartTests
 {
     [Fact]
@@ -10,6 +10,15 @@ public class StartTests
         PlayerRun run = PlayerRun.Run(new PlayerRun.Options { QaBuild = true, QuitAfter = 200 }, "-lanratix-qa-solo");
         Assert.True(run.ExitCode == 0, run.Output);
         Assert.Contains("QA INDIVIDUAL: PASS", run.Output);
+    }
+
+    [Fact]
+    public void TheQaPoolingCheckReusesRocketsAndImpactEffects()
+    {
+        // Impact effects are built only with a graphics device (the player has one unless -nographics).
+        PlayerRun run = PlayerRun.Run(new PlayerRun.Options { QaBuild = true, QuitAfter = 120 }, "-lanratix-qa-pooling");
+        Assert.True(run.ExitCode == 0, run.Output);
+        Assert.Contains("POOL QA PASS", run.Output);
     }
 }
 
