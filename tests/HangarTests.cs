@@ -235,6 +235,16 @@ public class HangarTests
             PlayerPrefs.Internal_Reload();
             var saved = JsonUtility.FromJson<HangarProfile>(PlayerPrefs.GetString("Lanratix.Hangar", ""));
             Assert.Equal(experience + mode.BattleReceipt.TotalXP, saved.Experience);
+
+            // A Relevo wearing a Bastion (as bots are armed): the weapon sits on its shoulder base's Bastion seat.
+            var bastion = new ArmoryEntry { Family = ArmoryFamily.Bastion, Energy = 6 };
+            HangarProfile relevo = mode.Human.Profile.Copy();
+            BotArmory.Grant(relevo, bastion, 1, false);
+            relevo.OwnedMechs[HangarProfile.MechIdentity(9)] = true;
+            relevo.PreviewSide(9, 0, bastion);
+            mode.Human.Profile = relevo;
+            mode.Arena.Loadout.Select(9);
+            Assert.NotNull(RelevoShoulderBases.BastionSeat(mode.Human.Mech.transform, 0));
         }
         finally
         {

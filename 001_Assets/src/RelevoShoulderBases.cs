@@ -61,7 +61,7 @@ public static class RelevoShoulderBases {
 
             var seat = new GameObject("Asiento superior").transform;
             seat.SetParent(root, false); seat.localPosition = Vector3.up * .055f;
-            var bastion = new GameObject("Asiento Bast\u00f3n").transform;
+            var bastion = new GameObject("Asiento Basti\u00f3n").transform;
             bastion.SetParent(root, false);
             bastion.localPosition = new Vector3(i == 0 ? .1475f : -.1475f, .18f, 0);
             var seatLocal = rig.transform.InverseTransformPoint(bastion.position);
