@@ -137,9 +137,9 @@ namespace UnityEngine
     public static class SystemInfo
     {
         public static string graphicsDeviceName => "Null Device";
-        // A player has a graphics device (the renderer here draws nothing); only -nographics runs it without one.
-        public static Rendering.GraphicsDeviceType graphicsDeviceType =>
-            Array.IndexOf(Environment.GetCommandLineArgs(), "-nographics") >= 0 ? Rendering.GraphicsDeviceType.Null : Rendering.GraphicsDeviceType.Vulkan;
+        // A player has a graphics device (the renderer here draws nothing); the player sets Null for -nographics.
+        internal static Rendering.GraphicsDeviceType GraphicsDevice = Rendering.GraphicsDeviceType.Vulkan;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => GraphicsDevice;
         public static int graphicsMemorySize => 0;
         public static int graphicsShaderLevel => 50;
         public static int systemMemorySize => (int)(GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / (1024 * 1024));
