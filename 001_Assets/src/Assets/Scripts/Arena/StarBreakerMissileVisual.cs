@@ -72,7 +72,8 @@ public static class StarBreakerMissileVisual
                 "Misil · punta roja " + i).transform;
             loaded[i].localPosition = Vector3.back * .12f;
         }
-        var magazine = rack.GetComponent<StarBreakerLoadedMissiles>() ?? rack.gameObject.AddComponent<StarBreakerLoadedMissiles>();
+        var magazine = rack.GetComponent<StarBreakerLoadedMissiles>();
+        if (magazine == null) magazine = rack.gameObject.AddComponent<StarBreakerLoadedMissiles>();
         magazine.Missiles = loaded;
     }
 }
