@@ -77,7 +77,7 @@ public static class Bastion
                     if (secondary == null || secondary.Team == team || !secondary.IsTargetable || affected.Contains(secondary)) continue;
                     var bounds = secondary.GetComponent<Collider>();
                     Vector3 secondaryPoint = bounds != null ? bounds.bounds.center : secondary.transform.position;
-                    if (secondary != target && ((secondaryPoint - point).sqrMagnitude > BlastRadius * BlastRadius || !HasClearPath(point, secondaryPoint, target, secondary))) continue;
+                    if (secondary != target && ((secondaryPoint - point).sqrMagnitude > BlastRadius * BlastRadius || !HasClearPath(point, secondaryPoint, owner, secondary))) continue;
                     affected.Add(secondary);
                     secondary.Receive(spec.DamagePerMissile, team, center, owner, run);
                     if (secondary.IsTargetable && secondary.LastAppliedDamage > 0)
