@@ -674,8 +674,8 @@ public class HangarProfileMenu : MonoBehaviour
 
     public static void Header(BeaconMode mode, float scale, float height)
     {
-        var menu = mode.GetComponent<HangarProfileMenu>() ??
-                   mode.gameObject.AddComponent<HangarProfileMenu>();
+        var menu = mode.GetComponent<HangarProfileMenu>();
+        if (menu == null) menu = mode.gameObject.AddComponent<HangarProfileMenu>();
         menu.mode = mode;
         var card = new Rect(18f * scale, height - 102f * scale, 440f * scale, 82f * scale);
         MechMenuAppearance.Frame(card);
