@@ -382,7 +382,7 @@ public class CombatAudio : MonoBehaviour
         foreach (var engine in instance.motors) if (engine.isActiveAndEnabled) activeMotors++;
         if (instance.flight != null && activeMotors < 16)
         {
-            var source = enemyMissileSource ?? missile.AddComponent<AudioSource>();
+            var source = enemyMissileSource != null ? enemyMissileSource : missile.AddComponent<AudioSource>();
             source.clip = instance.flight;
             source.loop = true;
             source.playOnAwake = false;
