@@ -59,13 +59,14 @@ public sealed class DesertRelief
         var reactor820 = plan.marks.Find(m => m.id == 182 && m.kind == 6);
         if (reactor800 != null && reactor820 != null)
         {
-            StairPaths.RemoveAll(path => System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor800.x, reactor800.z)) < 0.1f));
+            int found = StairPaths.FindIndex(path => System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor800.x, reactor800.z)) < 0.1f) && System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor820.x, reactor820.z)) < 0.1f));
+            if (found < 0) StairPaths.RemoveAll(path => System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor800.x, reactor800.z)) < 0.1f));
             var p800 = new Vector2(reactor800.x, reactor800.z);
             var p820 = new Vector2(reactor820.x, reactor820.z);
             var target = (p800 + p820) * 0.5f;
-            int index = -1;
+            int index = found;
             float best = float.MaxValue;
-            for (int i = 0; i < StairPaths.Count; i++)
+            for (int i = 0; found < 0 && i < StairPaths.Count; i++)
             {
                 float distance = Distance(target, StairPaths[i], false);
                 if (distance < best) { best = distance; index = i; }
