@@ -37,7 +37,8 @@ public sealed class ForjaPlasma : MonoBehaviour
     {
         // Una carga por impacto; tres como máximo. Siempre suma su daño una única vez.
         if(target==null || source==null || !target.IsAlive || target.Team==source.Team || budget<=0) return;
-        var effect=target.GetComponent<ForjaPlasma>() ?? target.gameObject.AddComponent<ForjaPlasma>();
+        var effect=target.GetComponent<ForjaPlasma>();
+        if(effect==null) effect=target.gameObject.AddComponent<ForjaPlasma>();
         effect.Add(source,budget);
     }
     void Awake()
