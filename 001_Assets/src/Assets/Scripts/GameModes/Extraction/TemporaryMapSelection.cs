@@ -10,7 +10,7 @@ public sealed class TemporaryMapSelection : MonoBehaviour
     int modeSelection;
     public static void Show(BeaconMode mode)
     {
-        var selector=mode.GetComponent<TemporaryMapSelection>()??mode.gameObject.AddComponent<TemporaryMapSelection>();selector.mode=mode;
+        var selector=mode.GetComponent<TemporaryMapSelection>();if(!selector)selector=mode.gameObject.AddComponent<TemporaryMapSelection>();selector.mode=mode;
         if(!mapAtlas)mapAtlas=Resources.Load<Texture2D>("UI/MapOverviewAtlas");
         selector.modeSelection=0;
         selector.draft=BattleMapRuntime.Choice;IsOpen=true;
