@@ -457,7 +457,8 @@ public sealed class SideArmoryWeapon : MonoBehaviour, IManualReloadWeapon
             prismaDamage[side]+=spec.MagazineDamage*(delta+overheated*multiplier)/18;
             int whole=Mathf.FloorToInt(prismaDamage[side]); prismaDamage[side]-=whole;
             if (whole>0) visible.Receive(whole,health.Team,muzzles[side].position,health,null,false,true);
-            var heat=visible.GetComponent<PrismaOverheat>() ?? visible.gameObject.AddComponent<PrismaOverheat>();
+            var heat=visible.GetComponent<PrismaOverheat>();
+            if (heat==null) heat=visible.gameObject.AddComponent<PrismaOverheat>();
             heat.Hit(beamEnd,prismaContact[side],overheatAt);
         }
         if (prismaUsed[side]>=18)
