@@ -943,7 +943,8 @@ public sealed class HangarGeneralChat : MonoBehaviour
                 if(mech!=null&&mech.DeploymentId==state.deployment)
                 {
                     if(state.slot==2)mech.ApplyRemoteFrost(state.hp>0?state.rockChillRemaining:0f,state.rockColdStacks);
-                    if(remoteRockRain.Remove(mech,out RockStoneRain oldRain)&&oldRain!=null)Destroy(oldRain.gameObject);
+                    if(!(state.slot==2&&state.hp>0&&state.rockRain>0f)&&
+                        remoteRockRain.Remove(mech,out RockStoneRain oldRain)&&oldRain!=null)Destroy(oldRain.gameObject);
                     bool cloaked=state.slot==7&&state.hp>0&&state.starterAbilityActive;
                     DepredadorCloakVisual cloak=mech.GetComponent<DepredadorCloakVisual>();
                     if(cloaked&&cloak==null)cloak=mech.gameObject.AddComponent<DepredadorCloakVisual>();
