@@ -14,7 +14,8 @@ public sealed class HangarInventory : MonoBehaviour
 
     public static void Open(HangarWorkshop host)
     {
-        HangarInventory c = host.GetComponent<HangarInventory>() ?? host.gameObject.AddComponent<HangarInventory>();
+        HangarInventory c = host.GetComponent<HangarInventory>();
+        if (c == null) c = host.gameObject.AddComponent<HangarInventory>();
         c.first = 0; c.storyScroll = Vector2.zero; c.selected = -1; c.weapons = false;
         host.Page = Page;
     }
@@ -118,7 +119,7 @@ public sealed class HangarInventory : MonoBehaviour
         if (Button(new Rect(area.xMax - 45, y + 7, 35, 34), "×")) { selected = -1; return; }
         DeathAngelRank rank = profile.MechRank(slot);
         Text(new Rect(x,y+39,w,30), $"{rank.HP:N0} HP · {rank.SpeedKmh:0.#} km/h · {EquipmentEconomy.MechCapacity(slot, profile)} energía", 17, Cyan);
-        if (orbit == null) orbit = GetComponent<HangarOrbitView>() ?? gameObject.AddComponent<HangarOrbitView>();
+        if (orbit == null) orbit = GetComponent<HangarOrbitView>(); if (orbit == null) orbit = gameObject.AddComponent<HangarOrbitView>();
         Rect preview = new Rect(x,y+72,w,125);
         Texture view = orbit.View(mode, slot, profile, ReferenceEquipmentMenu.MechPreviewKey(profile, slot), false);
         if (view != null) GUI.DrawTexture(preview, view, ScaleMode.ScaleToFit, true);
@@ -127,7 +128,7 @@ public sealed class HangarInventory : MonoBehaviour
         Text(new Rect(x,y+303,w,28), "Izquierda  ·  " + (profile.SideWeapon(slot,0)?.Name ?? "Sin arma"), 17, Cyan);
         Text(new Rect(x,y+331,w,28), "Derecha  ·  " + (profile.SideWeapon(slot,1)?.Name ?? "Sin arma"), 17, Cyan);
         if (Button(new Rect(x,area.yMax-57,w,42), "Ir a Equipamiento")) {
-            ReferenceEquipmentMenu rm = GetComponent<ReferenceEquipmentMenu>() ?? gameObject.AddComponent<ReferenceEquipmentMenu>();
+            ReferenceEquipmentMenu rm = GetComponent<ReferenceEquipmentMenu>(); if (rm == null) rm = gameObject.AddComponent<ReferenceEquipmentMenu>();
             rm.SetAccess(false); rm.ModernMechPresentation = true; rm.StoreMode = false; rm.Section = 2;
             rm.Mech = host.SelectedMech=slot; rm.ShowAllWeapons(); host.EditingHangarPlace=-1; host.Page=2;
         }
