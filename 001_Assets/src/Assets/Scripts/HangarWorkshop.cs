@@ -33,7 +33,7 @@ public class HangarWorkshop : MonoBehaviour
         Matrix4x4 m = GUI.matrix; Color c0 = GUI.color; GUI.matrix = Matrix4x4.Scale(Vector3.one * s); GUI.color = Color.white;
         float w = Screen.width / s, h = Screen.height / s;
         if (Page == 4) { GetComponent<HangarInventory>().Draw(Mode, this, w, h); GUI.matrix = m; GUI.color = c0; GUI.depth = depth; return; }
-        if (Page == 3) { RocketLuncherMenu rl = GetComponent<RocketLuncherMenu>() ?? gameObject.AddComponent<RocketLuncherMenu>(); rl.Draw(Mode, this, w, h); GUI.matrix = m; GUI.color = c0; GUI.depth = depth; return; }
+        if (Page == 3) { RocketLuncherMenu rl = GetComponent<RocketLuncherMenu>(); if (rl == null) rl = gameObject.AddComponent<RocketLuncherMenu>(); rl.Draw(Mode, this, w, h); GUI.matrix = m; GUI.color = c0; GUI.depth = depth; return; }
         if (Page > 0)
         {
             ReferenceEquipmentMenu reference = GetComponent<ReferenceEquipmentMenu>(); if (reference == null) reference = gameObject.AddComponent<ReferenceEquipmentMenu>();
