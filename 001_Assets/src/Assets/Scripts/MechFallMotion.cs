@@ -23,7 +23,8 @@ public sealed class MechFallMotion : MonoBehaviour
     public static void Move(CharacterController controller, Vector3 velocity, float deltaTime)
     {
         if (controller == null || !controller.enabled || deltaTime <= 0f) return;
-        var motion = controller.GetComponent<MechFallMotion>() ?? controller.gameObject.AddComponent<MechFallMotion>();
+        var motion = controller.GetComponent<MechFallMotion>();
+        if (motion == null) motion = controller.gameObject.AddComponent<MechFallMotion>();
         motion.Step(controller, velocity, deltaTime);
     }
 
