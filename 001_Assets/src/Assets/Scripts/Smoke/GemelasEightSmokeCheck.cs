@@ -26,7 +26,12 @@ public sealed class GemelasEightSmokeCheck:MonoBehaviour{
  IEnumerator Start(){
   yield return new WaitForSecondsRealtime(2);
   try{Run();}catch(Exception e){errors.Add(e.ToString());}
-  yield return Physical();
+  IEnumerator p=Physical();
+  while(true){
+   object cur;
+   try{if(!p.MoveNext())break;cur=p.Current;}catch(Exception e){errors.Add(e.ToString());break;}
+   yield return cur;
+  }
   File.WriteAllText(output,(errors.Count==0?"PASS":"FAIL")+"\nVersion: "+Application.version+"\nComprobaciones: "+checks+"\nErrores: "+errors.Count+"\n"+string.Join("\n",errors)+"\n"+string.Join("\n",notes));
   Application.Quit(errors.Count==0?0:1);
  }
