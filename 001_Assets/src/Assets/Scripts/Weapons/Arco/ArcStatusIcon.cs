@@ -18,7 +18,8 @@ public sealed class ArcStatusIcon : MonoBehaviour
     public static ArcStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;
-        return target.GetComponent<ArcStatusIcon>() ?? target.gameObject.AddComponent<ArcStatusIcon>();
+        ArcStatusIcon existing = target.GetComponent<ArcStatusIcon>();
+        return existing != null ? existing : target.gameObject.AddComponent<ArcStatusIcon>();
     }
 
     public static void ApplyRemote(PracticeTarget target, float remaining)
