@@ -14,9 +14,9 @@ public sealed class RocketArmoryMenu : MonoBehaviour
 
     public static void Show(BeaconMode mode)
     {
-        RocketArmoryMenu menu = mode.GetComponent<RocketArmoryMenu>() ?? mode.gameObject.AddComponent<RocketArmoryMenu>();
+        RocketArmoryMenu menu = mode.GetComponent<RocketArmoryMenu>(); if (menu == null) menu = mode.gameObject.AddComponent<RocketArmoryMenu>();
         menu.mode = mode;
-        menu.studio = mode.GetComponent<RocketLuncherStudio>() ?? mode.gameObject.AddComponent<RocketLuncherStudio>();
+        menu.studio = mode.GetComponent<RocketLuncherStudio>(); if (menu.studio == null) menu.studio = mode.gameObject.AddComponent<RocketLuncherStudio>();
         menu.studio.enabled = true; menu.studio.Mounted = false; menu.studio.ResetDemo(); Open = true;
         Cursor.lockState = CursorLockMode.None; Cursor.visible = true;
     }
