@@ -90,12 +90,14 @@ public sealed class RocketLuncherMenu : MonoBehaviour
 
     public void Draw(BeaconMode mode, HangarWorkshop host, float w, float h)
     {
-        if (studio == null) studio = GetComponent<RocketLuncherStudio>() ?? gameObject.AddComponent<RocketLuncherStudio>();
+        if (studio == null) studio = GetComponent<RocketLuncherStudio>();
+        if (studio == null) studio = gameObject.AddComponent<RocketLuncherStudio>();
+        bool opening = !wasOpen;
         wasOpen = true;
         studio.Mounted = false;
         ArmoryEntry selected = GetComponent<ReferenceEquipmentMenu>()?.SelectedWeapon;
         int energy = selected != null && selected.Family == ArmoryFamily.RocketLuncher ? selected.Energy : 6;
-        stars = Mathf.Max(1, mode.Hangar.RocketStars(energy));
+        if (opening) stars = Mathf.Max(1, mode.Hangar.RocketStars(energy));
         bool max = mode.Hangar.RocketMaxed(energy);
         WeaponRankSpec spec = WeaponCatalog.FindRocket(energy, stars, max);
         Matrix4x4 old = GUI.matrix; GUI.matrix *= Matrix4x4.Scale(new Vector3(w / 1920, h / 1080, 1));
@@ -135,7 +137,7 @@ public sealed class RocketLuncherMenu : MonoBehaviour
         Text(new Rect(40,1050,1240,27), message.Length > 0 ? message : "Un clic: un misil · Mantener pulsado: descarga continua", 20, Blue, TextAnchor.MiddleCenter);
         if (owned && !max)
         {
-            int nextStar = stars + 1;
+            int nextStar = mode.Hangar.RocketStars(energy) + 1;
             GUI.enabled = EquipmentEconomy.CanUpgradeWeapon(mode.Hangar, nextStar, energy);
             if (HangarActionUI.Button(new Rect(1355,1030,510,40), "Mejorar · " + EquipmentEconomy.WeaponUpgradeLabel(nextStar, energy), new Color(.28f,.35f,.16f), 20))
                 if (mode.UpgradeHangarRocket(energy)) message = "Mejora guardada.";
