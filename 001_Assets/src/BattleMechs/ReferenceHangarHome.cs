@@ -13,7 +13,7 @@ public class ReferenceHangarHome : MonoBehaviour {
   static Font font;
   public void OpenWeapons(HangarWorkshop host, bool quick = false) {
     host.Page = 2; host.AttributesOpen = false;
-    ReferenceEquipmentMenu weapons = GetComponent<ReferenceEquipmentMenu>() ?? gameObject.AddComponent<ReferenceEquipmentMenu>();
+    ReferenceEquipmentMenu weapons = GetComponent<ReferenceEquipmentMenu>(); if (weapons == null) weapons = gameObject.AddComponent<ReferenceEquipmentMenu>();
     weapons.SetAccess(quick); weapons.ShowTable = false; weapons.ShowMechTable = false; weapons.Filters = false;
     StormRackArsenal arsenal = GetComponent<StormRackArsenal>(); if (arsenal != null) arsenal.Table = false;
   }
@@ -26,15 +26,15 @@ public class ReferenceHangarHome : MonoBehaviour {
     if (approvedImageOnly) { bool prior = GUI.enabled; GUI.enabled = prior && !CortanaLocalChat.BlocksInput; HangarResponsivePresentation.Draw(mode, w, h); GUI.enabled = prior; GUI.matrix *= Matrix4x4.Scale(new Vector3(w/1920f,h/1080f,1)); CortanaLocalChat.DrawButton(mode, prior); return; }
     Matrix4x4 old = GUI.matrix; GUI.matrix = old * Matrix4x4.Scale(new Vector3(w/1920f,h/1080f,1)); Fill(new Rect(0,0,1920,1080),new Color(.035f,.052f,.08f));
     if (orbit == null) { orbit = GetComponent<HangarOrbitView>(); if (orbit == null) orbit = gameObject.AddComponent<HangarOrbitView>(); }
-    if (display == null) display = GetComponent<HangarDisplayPortraits>() ?? gameObject.AddComponent<HangarDisplayPortraits>();
+    if (display == null) display = GetComponent<HangarDisplayPortraits>(); if (display == null) display = gameObject.AddComponent<HangarDisplayPortraits>();
     if (daily == null) { daily = GetComponent<HangarDailyView>(); if (daily == null) daily = gameObject.AddComponent<HangarDailyView>(); }
     if (avatarPicker == null) { avatarPicker = GetComponent<PilotAvatarPicker>(); if (avatarPicker == null) avatarPicker = gameObject.AddComponent<PilotAvatarPicker>(); }
-    if (nameEditor == null) nameEditor = GetComponent<PilotNameEditor>() ?? gameObject.AddComponent<PilotNameEditor>();
+    if (nameEditor == null) nameEditor = GetComponent<PilotNameEditor>(); if (nameEditor == null) nameEditor = gameObject.AddComponent<PilotNameEditor>();
     if (homeSkins.IsOpen) { Fill(new Rect(0,0,1920,1080),new Color(.03f,.04f,.075f)); homeSkins.Draw(mode); GUI.matrix=old; return; }
     bool enabled = GUI.enabled; bool interactive = enabled && !CortanaLocalChat.BlocksInput && !avatarPicker.Open && !choose && !unlockedNotice && !nameEditor.Open && !mapSelection; GUI.enabled = interactive;
     HangarProfile p = mode.Hangar; p.NormalizeHangarPlaces(); int[] places = p.HangarPlaces;
     if (host.SelectedMech < 0 || host.SelectedMech >= p.Equipped.Length || !p.Equipped[host.SelectedMech]) { host.SelectedMech = -1; foreach (int slot in places) if (slot >= 0) { host.SelectedMech = slot; break; } }
-    if (maintenance == null) maintenance = GetComponent<HangarMaintenanceRoom>() ?? gameObject.AddComponent<HangarMaintenanceRoom>(); maintenance.Draw(mode, host, orbit);
+    if (maintenance == null) maintenance = GetComponent<HangarMaintenanceRoom>(); if (maintenance == null) maintenance = gameObject.AddComponent<HangarMaintenanceRoom>(); maintenance.Draw(mode, host, orbit);
     Fill(new Rect(0,0,1920,72),new Color(.025f,.026f,.035f,.98f)); Fill(new Rect(0,69,1920,3),new Color(.52f,.19f,.72f)); Text(new Rect(30,8,500,52),"LANNEFEN",38,Color.white);
     if (Button(new Rect(555,10,370,51),(mode.Human?.Name??"Piloto")+" · XP "+p.Experience.ToString("N0"),new Color(.09f,.085f,.12f),20)) nameEditor.Show(mode);
     if (GUI.Button(new Rect(1665,6,240,56),GUIContent.none,GUIStyle.none)) ForgeCoreDetail.Show(p);
@@ -45,7 +45,7 @@ public class ReferenceHangarHome : MonoBehaviour {
     }
     string[] menu={"Mechs","Armas","Pilotos","Mods","Ajustes","Miras · F9"};
     for(int i=0;i<menu.Length;i++) if(Button(new Rect(18,146+i*78,220,65),menu[i],i==0?new Color(.28f,.12f,.37f,.97f):new Color(.065f,.07f,.085f,.97f),25)){
-      if(i==4) FindAnyObjectByType<AudioSettingsMenu>()?.Toggle(); else if(i==5) AudioSettingsMenu.ShowSights(); else if(i==1) OpenWeapons(host); else { host.EditingHangarPlace=-1; host.Page=2; var equipment=GetComponent<ReferenceEquipmentMenu>()??gameObject.AddComponent<ReferenceEquipmentMenu>(); equipment.Section=i==2?4:i==0?1:5; }
+      if(i==4) FindAnyObjectByType<AudioSettingsMenu>()?.Toggle(); else if(i==5) AudioSettingsMenu.ShowSights(); else if(i==1) OpenWeapons(host); else { host.EditingHangarPlace=-1; host.Page=2; var equipment=GetComponent<ReferenceEquipmentMenu>(); if(equipment==null)equipment=gameObject.AddComponent<ReferenceEquipmentMenu>(); equipment.Section=i==2?4:i==0?1:5; }
     }
     avatarPicker.DrawFrame(mode,new Rect(18,643,90,110)); daily.WalletTargets = new []{new Vector2(1060,42),new Vector2(1300,42),new Vector2(1540,42),new Vector2(1780,42)}; daily.DrawButton(mode,new Rect(18,767,220,75),16); Text(new Rect(22,847,215,32),"COMBATE · NIVEL "+p.CombatLevel,16,Blue,TextAnchor.MiddleCenter);
     Text(new Rect(1185,500,430,48), host.SelectedMech>=0?HangarWorkshop.MechName(host.SelectedMech):"HANGAR",28,Color.white);
@@ -54,10 +54,10 @@ public class ReferenceHangarHome : MonoBehaviour {
       if (slot>=0) { Texture2D tex; Rect uv; if (display.Get(mode,orbit,slot,out tex,out uv)) GUI.DrawTextureWithTexCoords(new Rect(box.x+65,box.y+36,85,68), tex, uv, true);
         if (GUI.Button(box,GUIContent.none,GUIStyle.none)) { host.SelectedMech = slot; host.EditingHangarPlace = place; }
         if (interactive) orbit.Handle(maintenance.Area(place),slot,()=>{host.SelectedMech=slot;host.EditingHangarPlace=place;});
-      } else { Text(new Rect(box.x+8,box.y+35,199,68),unlocked?"+":HangarProfile.SlotRequirement(place),unlocked?40:16,Blue,TextAnchor.MiddleCenter); if (GUI.Button(box,GUIContent.none,GUIStyle.none)) { if(unlocked){ host.EditingHangarPlace=place; host.Page=2; (GetComponent<ReferenceEquipmentMenu>()??gameObject.AddComponent<ReferenceEquipmentMenu>()).Section=1; } else if (place==p.UnlockedSlots && mode.UnlockHangar()) unlockedNotice=true; else notice="Requisitos: "+HangarProfile.SlotRequirement(place); } }
+      } else { Text(new Rect(box.x+8,box.y+35,199,68),unlocked?"+":HangarProfile.SlotRequirement(place),unlocked?40:16,Blue,TextAnchor.MiddleCenter); if (GUI.Button(box,GUIContent.none,GUIStyle.none)) { if(unlocked){ host.EditingHangarPlace=place; host.Page=2; (TryGetComponent(out ReferenceEquipmentMenu referenceEquipmentMenu) ? referenceEquipmentMenu : gameObject.AddComponent<ReferenceEquipmentMenu>()).Section=1; } else if (place==p.UnlockedSlots && mode.UnlockHangar()) unlockedNotice=true; else notice="Requisitos: "+HangarProfile.SlotRequirement(place); } }
     }
     Fill(new Rect(0,1005,1920,75),new Color(.025f,.026f,.035f,.97f)); Fill(new Rect(0,1003,1920,2),new Color(.48f,.19f,.65f)); Text(new Rect(20,1008,440,58),"NÚCLEO DE MANTENIMIENTO",20,Color.white);
-    string[] actions={"Inventario","Equipamiento","Skins","Centro","Tienda","Salir"}; for(int i=0;i<actions.Length;i++) if(Button(new Rect(490+i*172,1017,164,48),actions[i],new Color(.07f,.065f,.09f),21)){ if(i==5) mode.ExitGame(); else if(i==2&&host.SelectedMech>=0) homeSkins.Open(mode,host.SelectedMech); else if(i==0) HangarInventory.Open(host); else if(i==4) OpenWeapons(host); else { host.EditingHangarPlace=-1; host.Page=2; (GetComponent<ReferenceEquipmentMenu>()??gameObject.AddComponent<ReferenceEquipmentMenu>()).Section=1; } }
+    string[] actions={"Inventario","Equipamiento","Skins","Centro","Tienda","Salir"}; for(int i=0;i<actions.Length;i++) if(Button(new Rect(490+i*172,1017,164,48),actions[i],new Color(.07f,.065f,.09f),21)){ if(i==5) mode.ExitGame(); else if(i==2&&host.SelectedMech>=0) homeSkins.Open(mode,host.SelectedMech); else if(i==0) HangarInventory.Open(host); else if(i==4) OpenWeapons(host); else { host.EditingHangarPlace=-1; host.Page=2; (TryGetComponent(out ReferenceEquipmentMenu referenceEquipmentMenu) ? referenceEquipmentMenu : gameObject.AddComponent<ReferenceEquipmentMenu>()).Section=1; } }
     Text(new Rect(1600,919,300,42),"Espacios: "+p.UnlockedSlots+"/5",22,Blue,TextAnchor.MiddleCenter);
     GUI.enabled = interactive && host.SelectedMech>=0 && p.Equipped[host.SelectedMech] && p.CombatReady(host.SelectedMech); if (Button(new Rect(1580,980,322,88),"LUCHAR",new Color(.95f,.53f,.025f),42)) mapSelection = true; GUI.enabled=interactive;
     if (notice.Length>0){Fill(new Rect(450,830,1100,45),new Color(.04f,.035f,.075f,.96f)); Text(new Rect(470,832,1060,41),notice,20,Gold,TextAnchor.MiddleCenter);}
