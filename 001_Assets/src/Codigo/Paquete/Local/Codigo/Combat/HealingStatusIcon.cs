@@ -20,7 +20,8 @@ public sealed class HealingStatusIcon : MonoBehaviour
     public static HealingStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;
-        return target.GetComponent<HealingStatusIcon>() ?? target.gameObject.AddComponent<HealingStatusIcon>();
+        var existing = target.GetComponent<HealingStatusIcon>();
+        return existing != null ? existing : target.gameObject.AddComponent<HealingStatusIcon>();
     }
 
     public static void ApplyRemote(PracticeTarget target, float remaining)
