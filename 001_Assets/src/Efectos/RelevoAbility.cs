@@ -415,7 +415,7 @@ public sealed class RelevoAbility : MonoBehaviour
         int i = Charges - 1;
         RelevoRepairDrone drone = RelevoRepairDrone.Create(carried[i] != null ? carried[i].transform.position : transform.position + Vector3.up * 1.7f, Target, owner);
         if (drone == null) return false;
-        (GetComponent<RelevoSelfRepair>() ?? gameObject.AddComponent<RelevoSelfRepair>()).Begin(owner);
+        (TryGetComponent(out RelevoSelfRepair selfRepair) ? selfRepair : gameObject.AddComponent<RelevoSelfRepair>()).Begin(owner);
         launched.Add(drone);
         if (Charges == RelevoDefinition.Capacity) chargeAt = Time.time + RelevoDefinition.ChargeSeconds;
         Charges--;
@@ -486,7 +486,7 @@ public static class RelevoModel
         foreach (Transform child in model.GetComponentsInChildren<Transform>(true)) child.gameObject.layer = 8;
         RelevoVisualRig rig = model.AddComponent<RelevoVisualRig>();
         rig.Initialize(chassis, aim);
-        ability = chassis.GetComponent<RelevoAbility>() ?? chassis.gameObject.AddComponent<RelevoAbility>();
+        ability = chassis.TryGetComponent(out RelevoAbility existing) ? existing : chassis.gameObject.AddComponent<RelevoAbility>();
         ability.Initialize(rig);
         ability.enabled = false;
         return model.transform;
