@@ -35,7 +35,8 @@ public static class JalvaTecModel
         anchor.localScale = Vector3.one * fit;
         Vector3 handle = new Vector3(bounds.center.x, hangBelow ? bounds.max.y : bounds.min.y, bounds.center.z);
         anchor.localPosition = AngelEspectroR7Model.Socket(side) - Vector3.up * 2.25f - handle * fit;
-        JalvaTecMount mount = anchor.GetComponent<JalvaTecMount>() ?? anchor.gameObject.AddComponent<JalvaTecMount>();
+        JalvaTecMount mount = anchor.GetComponent<JalvaTecMount>();
+        if (mount == null) mount = anchor.gameObject.AddComponent<JalvaTecMount>();
         mount.Side = side;
         mount.Seat = handle;
     }
