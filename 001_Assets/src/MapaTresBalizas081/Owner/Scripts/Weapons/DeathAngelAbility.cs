@@ -18,7 +18,7 @@ public class DeathAngelAbility : MonoBehaviour
     public float ActiveRemaining => Active ? Mathf.Max(0f, expires - Time.time) : 0f;
     public float CooldownRemaining => Mathf.Max(0f, readyAt - Time.time);
 
-    AngelEspectroAbility Spectres => spectres != null ? spectres : (spectres = GetComponent<AngelEspectroAbility>() ?? gameObject.AddComponent<AngelEspectroAbility>());
+    AngelEspectroAbility Spectres => spectres != null ? spectres : (spectres = TryGetComponent(out AngelEspectroAbility found) ? found : gameObject.AddComponent<AngelEspectroAbility>());
 
     // Adds 5% of the maximum, rounded, and clamps at the maximum.
     public static int ReturnHealth(int saved, int max) => Mathf.Min(max, saved + Mathf.RoundToInt(max * 0.05f));
