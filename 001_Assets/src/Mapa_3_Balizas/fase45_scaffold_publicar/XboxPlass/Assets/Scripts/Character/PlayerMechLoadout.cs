@@ -106,7 +106,9 @@ public sealed class PlayerMechLoadout : MonoBehaviour
         original = turret.Find("DeathAngel visual");
         GameObject rockPrefab = Resources.Load<GameObject>("RockApprovedBody");
         GameObject prefab = rockPrefab ?? Resources.Load<GameObject>("OctopusPrime");
-        if (!prefab) { Debug.LogWarning("Octopus Prime: prefab pendiente de importar."); return; }
+        if (!prefab) Debug.LogWarning("Octopus Prime: prefab pendiente de importar.");
+        else
+        {
         octopus = new GameObject("Ball visual").transform;
         octopus.SetParent(transform, false);
         if (rockPrefab)
@@ -132,6 +134,7 @@ public sealed class PlayerMechLoadout : MonoBehaviour
         Weapons.enabled = false;
         if (rockPrefab) octopus.gameObject.AddComponent<RockApprovedVisual>().Initialize(turret);
         else octopus.gameObject.AddComponent<BallVisual>().Initialize(turret);
+        }
         InitializeStarters(turret);
         InitializeGuardian(turret); InitializeTesla(turret); InitializeAracnido(turret);
         Volador = VoladorFlight.Create(transform, turret);
@@ -213,7 +216,8 @@ public sealed class PlayerMechLoadout : MonoBehaviour
         }
         foreach (Transform child in guardian.GetComponentsInChildren<Transform>(true)) child.gameObject.layer = 8;
         foreach (Transform child in guardianGuns.GetComponentsInChildren<Transform>(true)) child.gameObject.layer = 8;
-        guardianLock = GetComponent<GemelasTargetLock>() ?? gameObject.AddComponent<GemelasTargetLock>();
+        guardianLock = GetComponent<GemelasTargetLock>();
+        if (!guardianLock) guardianLock = gameObject.AddComponent<GemelasTargetLock>();
         guardianMuzzles = muzzles;
         Gemelas = gameObject.AddComponent<GemelasWeapon>();
         Gemelas.Initialize(muzzles[0], muzzles[1]);
