@@ -126,7 +126,7 @@ public sealed class RelevoRepairDrone : MonoBehaviour
     void Attach()
     {
         if (Docked) return;
-        dock = target.GetComponent<RelevoRepairDock>() ?? target.gameObject.AddComponent<RelevoRepairDock>(); dock.Ensure(); dockIndex = dock.Reserve(this); dock.Pose(dockIndex, transform);
+        dock = target.GetComponent<RelevoRepairDock>(); if (dock == null) dock = target.gameObject.AddComponent<RelevoRepairDock>(); dock.Ensure(); dockIndex = dock.Reserve(this); dock.Pose(dockIndex, transform);
         visual.SetFlying(false); visual.SetFold(1f, false);
         field = gameObject.AddComponent<RelevoNanobotField>(); field.Initialize(target, team);
     }
@@ -150,7 +150,7 @@ public sealed class RelevoRepairDock : MonoBehaviour
     }
     public static Vector3 Centre(PracticeTarget target)
     {
-        RelevoRepairDock dock = target.GetComponent<RelevoRepairDock>() ?? target.gameObject.AddComponent<RelevoRepairDock>(); dock.Ensure();
+        RelevoRepairDock dock = target.GetComponent<RelevoRepairDock>(); if (dock == null) dock = target.gameObject.AddComponent<RelevoRepairDock>(); dock.Ensure();
         if (dock.socket != null) return dock.socket.position + dock.socket.forward * .18f;
         Collider body = target.GetComponent<Collider>();
         float height = body != null ? body.bounds.size.y : 3f;
