@@ -19,7 +19,8 @@ public sealed class SpecterCurse : MonoBehaviour
     public static bool Apply(PracticeTarget target, int stars)
     {
         if (target == null || !target.IsTargetable) return false;
-        var curse = target.GetComponent<SpecterCurse>() ?? target.gameObject.AddComponent<SpecterCurse>();
+        var curse = target.GetComponent<SpecterCurse>();
+        if (curse == null) curse = target.gameObject.AddComponent<SpecterCurse>();
         if (curse.Active) return false;
         curse.target = target;
         curse.deployment = target.DeploymentId;
