@@ -14,7 +14,8 @@ public sealed class StarBreakerStatusIcon : MonoBehaviour
     public static StarBreakerStatusIcon Ensure(PracticeTarget target)
     {
         if (target==null || !ForjaProjectile.RenderEffects) return null;
-        return target.GetComponent<StarBreakerStatusIcon>() ?? target.gameObject.AddComponent<StarBreakerStatusIcon>();
+        var existing=target.GetComponent<StarBreakerStatusIcon>();
+        return existing!=null ? existing : target.gameObject.AddComponent<StarBreakerStatusIcon>();
     }
     public static void ApplyRemote(PracticeTarget target, float remaining)
     {
