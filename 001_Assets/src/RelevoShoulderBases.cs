@@ -196,7 +196,8 @@ public sealed class RelevoWaistRig299 : MonoBehaviour {
     bool applied;
 
     public static void Apply(Transform root) {
-        var instance = root.GetComponent<RelevoWaistRig299>() ?? root.gameObject.AddComponent<RelevoWaistRig299>();
+        var instance = root.GetComponent<RelevoWaistRig299>();
+        if (!instance) instance = root.gameObject.AddComponent<RelevoWaistRig299>();
         if (instance.applied) return;
         Transform spine = null, pelvis = null;
         foreach (var transform in root.GetComponentsInChildren<Transform>(true)) {
@@ -282,7 +283,9 @@ public static class RelevoWeaponMount {
         weapon.position += seat.position - (weapon.parent.position + weapon.parent.rotation * localPivot);
         var attachment = new GameObject("Acople Relevo integrado").transform;
         attachment.SetParent(weapon, false); attachment.position = seat.position;
-        (weapon.GetComponent<StarterMountFollow>() ?? weapon.gameObject.AddComponent<StarterMountFollow>()).Bind(seat, attachment);
+        var follow = weapon.GetComponent<StarterMountFollow>();
+        if (!follow) follow = weapon.gameObject.AddComponent<StarterMountFollow>();
+        follow.Bind(seat, attachment);
     }
 
     static Bounds Bounds(Transform weapon) {
