@@ -20,13 +20,13 @@ public static class LanratixWalletMenu
         style.normal.textColor = color; GUI.Label(r, value, style);
     }
 
-    static HangarDailyView Daily(BeaconMode mode) => mode.GetComponent<HangarDailyView>() ?? mode.gameObject.AddComponent<HangarDailyView>();
+    static HangarDailyView Daily(BeaconMode mode) { var d = mode.GetComponent<HangarDailyView>(); return d != null ? d : mode.gameObject.AddComponent<HangarDailyView>(); }
 
     /// <summary>Saldos en la esquina superior derecha del hangar (a la izquierda de la cuenta de Google).</summary>
     public static void Header(BeaconMode mode, float width, float s)
     {
         if (mode?.Hangar == null) return;
-        var panel = mode.GetComponent<Panel>() ?? mode.gameObject.AddComponent<Panel>();
+        var panel = mode.GetComponent<Panel>(); if (panel == null) panel = mode.gameObject.AddComponent<Panel>();
         panel.Mode = mode;
         var daily = Daily(mode);
         bool ready = ProgressRewards.DailyReady(mode.Hangar, DateTime.UtcNow);
