@@ -114,7 +114,8 @@ public static class ArmorSkins
         {
             if (renderer is not MeshRenderer and not SkinnedMeshRenderer) continue;
             if (weapon && renderer.sharedMaterial != null && (renderer.sharedMaterial.name.Contains("ShotgunMeshy") || renderer.sharedMaterial.name.Contains("LegionMeshy"))) continue;
-            var surface = renderer.GetComponent<ArmorSkinSurface>() ?? renderer.gameObject.AddComponent<ArmorSkinSurface>();
+            var surface = renderer.GetComponent<ArmorSkinSurface>();
+            if (surface == null) surface = renderer.gameObject.AddComponent<ArmorSkinSurface>();
             surface.Apply(skin, kind, weapon);
         }
     }
