@@ -16,7 +16,8 @@ public sealed class MechStatusIconLayout : MonoBehaviour
     public static void Register(PracticeTarget actor, MechStatusKind kind, Transform icon)
     {
         if (actor == null || icon == null) return;
-        var layout = actor.GetComponent<MechStatusIconLayout>() ?? actor.gameObject.AddComponent<MechStatusIconLayout>();
+        var layout = actor.GetComponent<MechStatusIconLayout>();
+        if (layout == null) layout = actor.gameObject.AddComponent<MechStatusIconLayout>();
         layout.icons[(int)kind] = icon;
         icon.localScale = Vector3.one * .8f;
         layout.LateUpdate();
