@@ -8,8 +8,8 @@ public static class AracnidoPaint
         foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             if ((renderer is MeshRenderer || renderer is SkinnedMeshRenderer)
                 && !AracnidoUnionPaint.IsUnion(renderer))
-                (renderer.GetComponent<AracnidoPaintSurface>()
-                 ?? renderer.gameObject.AddComponent<AracnidoPaintSurface>())
+                (renderer.TryGetComponent(out AracnidoPaintSurface paint) ? paint
+                 : renderer.gameObject.AddComponent<AracnidoPaintSurface>())
                     .Apply(skin, weapon || renderer.name.StartsWith("Aracnido_Arma_"));
     }
 }
