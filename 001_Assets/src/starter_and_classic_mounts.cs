@@ -241,8 +241,11 @@ public static class StarterWeaponMount
         Cylinder("Pin macho insertado", -.025f, .13f, .24f);
         Cylinder("Seguro del arma", .07f, .22f, .05f);
         if (target != null)
-            (anchor.gameObject.GetComponent<StarterMountFollow>()
-                ?? anchor.gameObject.AddComponent<StarterMountFollow>()).Bind(target, coupling);
+        {
+            var follow = anchor.gameObject.GetComponent<StarterMountFollow>();
+            if (follow == null) follow = anchor.gameObject.AddComponent<StarterMountFollow>();
+            follow.Bind(target, coupling);
+        }
     }
 
     private static Bounds BoundsInOrientation(
@@ -476,7 +479,8 @@ public sealed class StormManualAim : MonoBehaviour
     private Vector3 point;
     public static StormManualAim Track(PracticeTarget owner, Ray sight)
     {
-        var aim = owner.GetComponent<StormManualAim>() ?? owner.gameObject.AddComponent<StormManualAim>();
+        var aim = owner.GetComponent<StormManualAim>();
+        if (aim == null) aim = owner.gameObject.AddComponent<StormManualAim>();
         aim.owner = owner;
         aim.deployment = owner.DeploymentId;
         aim.point = CombatAim.Point(sight, owner.Team);
