@@ -46,7 +46,7 @@ public sealed class MobileBattleInput : MonoBehaviour
     public static void Attach(ArenaPrototype arena, BeaconMode mode)
     {
         if (!Application.isMobilePlatform || arena == null || mode == null) return;
-        var input = arena.GetComponent<MobileBattleInput>() ?? arena.gameObject.AddComponent<MobileBattleInput>();
+        var input = arena.GetComponent<MobileBattleInput>(); if (input == null) input = arena.gameObject.AddComponent<MobileBattleInput>();
         input.arena = arena; input.mode = mode;
     }
 

@@ -203,7 +203,7 @@ public class BeaconMode:MonoBehaviour{
   if(groupMap.HasValue?BattleMapRuntime.Current.Activate(groupMap.Value):BattleMapRuntime.Current.BeginSelected())RebuildMap();
   Arena.ShowDeploymentOverview();
   PrepareEntryNames();
-  entryIntro=GetComponent<BattleEntryIntro>()??gameObject.AddComponent<BattleEntryIntro>();
+  entryIntro=GetComponent<BattleEntryIntro>(); if(entryIntro==null)entryIntro=gameObject.AddComponent<BattleEntryIntro>();
   entryIntro.Begin(this);
  }
  public bool ChooseInitialMech(int slot){

@@ -40,7 +40,7 @@ public sealed class StarterMechAbility : MonoBehaviour
         health=GetComponent<PracticeTarget>(); Slot=id; Stars=stars; ResetDeployment();
         enabled=MechRoster.Added(id) && id!=8 && id!=9 && !CometaFlight.Supports(id) && id!=11 && id!=12;
         var vigia=GetComponent<VigiaSpecter>();
-        if (id==6) (vigia ?? gameObject.AddComponent<VigiaSpecter>()).Configure(stars);
+        if (id==6) (vigia != null ? vigia : gameObject.AddComponent<VigiaSpecter>()).Configure(stars);
         else if (vigia!=null) vigia.enabled=false;
     }
     public void ResetDeployment()
@@ -68,7 +68,7 @@ public sealed class StarterMechAbility : MonoBehaviour
         foreach (var r in effect.GetComponentsInChildren<Renderer>(true)) r.enabled=true;
         effect.SetActive(Slot!=7);
         if (Slot==7)
-            (GetComponent<DepredadorCloakVisual>() ?? gameObject.AddComponent<DepredadorCloakVisual>()).Initialize(this);
+            (TryGetComponent(out DepredadorCloakVisual depredadorCloakVisual) ? depredadorCloakVisual : gameObject.AddComponent<DepredadorCloakVisual>()).Initialize(this);
         return true;
     }
     public int Absorb(int damage)

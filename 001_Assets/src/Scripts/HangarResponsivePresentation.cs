@@ -42,12 +42,12 @@ public static class HangarResponsivePresentation {
   if(MenuButton(l.Exit,5,"Salir",Mathf.Min(width/1920f,height/1080f))) mode.ExitGame();
   float s=Mathf.Min(width/1920f,height/1080f);DrawFavoriteSlots(mode,l,s);
   HangarProfileMenu.Header(mode,s,height);LanratixWalletMenu.Header(mode,width,s);
-  if(MenuButton(new Rect(l.Navigation.x+12*s,l.Navigation.y+18*s,220*s,65*s),0,"Mechs",s)){HangarWorkshop w=mode.GetComponent<HangarWorkshop>();ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>()??mode.gameObject.AddComponent<ReferenceEquipmentMenu>();board.SetAccess(false);board.ModernMechPresentation=true;board.StoreMode=false;board.Section=1;board.Mech=Mathf.Clamp(w.SelectedMech,0,12);w.EditingHangarPlace=-1;w.Page=2;}
+  if(MenuButton(new Rect(l.Navigation.x+12*s,l.Navigation.y+18*s,220*s,65*s),0,"Mechs",s)){HangarWorkshop w=mode.GetComponent<HangarWorkshop>();ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>(); if(board==null)board=mode.gameObject.AddComponent<ReferenceEquipmentMenu>();board.SetAccess(false);board.ModernMechPresentation=true;board.StoreMode=false;board.Section=1;board.Mech=Mathf.Clamp(w.SelectedMech,0,12);w.EditingHangarPlace=-1;w.Page=2;}
   Rect inv=new Rect(l.Navigation.x+12*s,390*s,210*s,62*s); if(HangarShopButton.DrawInventory(GoogleAccountMenu.PhoneLayout?PhoneMenuRect(3,s):inv) && !CortanaLocalChat.BlocksInput) HangarInventory.Open(mode.GetComponent<HangarWorkshop>());
-  Rect shop=new Rect(l.Navigation.x+12*s,466*s,210*s,62*s); if(HangarShopButton.Draw(GoogleAccountMenu.PhoneLayout?PhoneMenuRect(4,s):shop)){HangarWorkshop w=mode.GetComponent<HangarWorkshop>();ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>()??mode.gameObject.AddComponent<ReferenceEquipmentMenu>();board.SetAccess(false);board.ModernMechPresentation=true;board.StoreMode=true;board.Section=1;w.EditingHangarPlace=-1;w.Page=2;}
+  Rect shop=new Rect(l.Navigation.x+12*s,466*s,210*s,62*s); if(HangarShopButton.Draw(GoogleAccountMenu.PhoneLayout?PhoneMenuRect(4,s):shop)){HangarWorkshop w=mode.GetComponent<HangarWorkshop>();ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>(); if(board==null)board=mode.gameObject.AddComponent<ReferenceEquipmentMenu>();board.SetAccess(false);board.ModernMechPresentation=true;board.StoreMode=true;board.Section=1;w.EditingHangarPlace=-1;w.Page=2;}
   if(MenuButton(new Rect(l.Navigation.x+12*s,l.Navigation.y+94*s,220*s,65*s),1,"Armas",s)){
    HangarWorkshop w=mode.GetComponent<HangarWorkshop>();
-   ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>()??mode.gameObject.AddComponent<ReferenceEquipmentMenu>();
+   ReferenceEquipmentMenu board=mode.GetComponent<ReferenceEquipmentMenu>(); if(board==null)board=mode.gameObject.AddComponent<ReferenceEquipmentMenu>();
    board.SetAccess(false);
    board.ModernMechPresentation=true;
    board.Section=2;
@@ -101,12 +101,12 @@ public static class HangarResponsivePresentation {
     }
     SettingsVisualStyle.Text(new Rect(cell.x,cell.yMax+6*s,cell.width,24*s),HangarWorkshop.MechName(slot),Mathf.Max(7,Mathf.RoundToInt(14*s)),false,TextAnchor.MiddleCenter);
    }
-   if(GUI.Button(cell,GUIContent.none,GUIStyle.none)){ReferenceEquipmentMenu b=mode.GetComponent<ReferenceEquipmentMenu>()??mode.gameObject.AddComponent<ReferenceEquipmentMenu>();b.SetAccess(false);b.ModernMechPresentation=true;b.Section=1;w.SelectedMech=slot>=0?slot:7;b.FocusMech(w.SelectedMech);w.EditingHangarPlace=i;w.Page=2;}
+   if(GUI.Button(cell,GUIContent.none,GUIStyle.none)){ReferenceEquipmentMenu b=mode.GetComponent<ReferenceEquipmentMenu>(); if(b==null)b=mode.gameObject.AddComponent<ReferenceEquipmentMenu>();b.SetAccess(false);b.ModernMechPresentation=true;b.Section=1;w.SelectedMech=slot>=0?slot:7;b.FocusMech(w.SelectedMech);w.EditingHangarPlace=i;w.Page=2;}
   }
  }
  static void DrawPhysicalPlaces(BeaconMode mode,float width,float height){
   HangarWorkshop host=mode.GetComponent<HangarWorkshop>();
-  HangarDisplayPortraits portraits=mode.GetComponent<HangarDisplayPortraits>()??mode.gameObject.AddComponent<HangarDisplayPortraits>();
+  HangarDisplayPortraits portraits=mode.GetComponent<HangarDisplayPortraits>(); if(portraits==null)portraits=mode.gameObject.AddComponent<HangarDisplayPortraits>();
   HangarOrbitView orbit=portraits.HomeOrbit(mode.transform);
   float scale=Mathf.Max(width/1920f,height/1080f);
   if(groundShadow==null){

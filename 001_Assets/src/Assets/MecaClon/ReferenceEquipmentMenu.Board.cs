@@ -19,7 +19,7 @@ public partial class ReferenceEquipmentMenu
     {
         this.mode=mode;host=workshop;
         if(mode==null||mode.Hangar==null||host==null)return;
-        if(storm==null)storm=GetComponent<StormRackArsenal>()??gameObject.AddComponent<StormRackArsenal>();
+        if(storm==null)storm=GetComponent<StormRackArsenal>(); if(storm==null)storm=gameObject.AddComponent<StormRackArsenal>();
         Matrix4x4 old=GUI.matrix;bool enabled=GUI.enabled;Color color=GUI.color;
         GUI.matrix=old*Matrix4x4.Scale(new Vector3(width/1920f,height/1080f,1f));
         try{Board();}

@@ -918,7 +918,7 @@ public sealed class HangarGeneralChat : MonoBehaviour
                 state.vertice.Apply(state,mech.GetComponent<PlayerMechLoadout>()?.Vertice);
             if(state.slot==5&&state.thrust!=null&&mech!=null&&mech.DeploymentId==state.deployment)
             {
-                (mech.GetComponent<CometaFlight>()??mech.gameObject.AddComponent<CometaFlight>()).ApplyRemotePresentation(
+                (mech.TryGetComponent(out CometaFlight cometaFlight) ? cometaFlight : mech.gameObject.AddComponent<CometaFlight>()).ApplyRemotePresentation(
                     state.hp>0&&state.thrust.airborne,state.hp>0&&state.thrust.thrusting,
                     state.thrust.fill,state.thrust.remaining,state.thrust.direction);
             }
@@ -969,13 +969,13 @@ public sealed class HangarGeneralChat : MonoBehaviour
             if(pilot!=null&&state.destroyed?.Length==13)pilot.Destroyed=state.destroyed;
         }
         if(snapshot.botLoadouts!=null)lastBotLoadoutRevision=snapshot.botLoadoutRevision;
-        (GetComponent<AngelRemoteEffects>()??gameObject.AddComponent<AngelRemoteEffects>())
+        (TryGetComponent(out AngelRemoteEffects angelRemoteEffects) ? angelRemoteEffects : gameObject.AddComponent<AngelRemoteEffects>())
             .Apply(snapshot.angelEffects,mode.Pilots,mode.Human,energyActors);
-        (GetComponent<RemoteEnergyWeapons>()??gameObject.AddComponent<RemoteEnergyWeapons>())
+        (TryGetComponent(out RemoteEnergyWeapons remoteEnergyWeapons) ? remoteEnergyWeapons : gameObject.AddComponent<RemoteEnergyWeapons>())
             .Apply(snapshot.bastionPulses,snapshot.prismaBeams,snapshot.prismaHeat,mode.Pilots,energyActors);
-        (GetComponent<RemoteVerticeShieldImpacts>()??gameObject.AddComponent<RemoteVerticeShieldImpacts>())
+        (TryGetComponent(out RemoteVerticeShieldImpacts remoteVerticeShieldImpacts) ? remoteVerticeShieldImpacts : gameObject.AddComponent<RemoteVerticeShieldImpacts>())
             .Apply(snapshot.shieldHits,energyActors,snapshot.serverTime);
-        (GetComponent<RemoteDamageHitFeedback>()??gameObject.AddComponent<RemoteDamageHitFeedback>())
+        (TryGetComponent(out RemoteDamageHitFeedback remoteDamageHitFeedback) ? remoteDamageHitFeedback : gameObject.AddComponent<RemoteDamageHitFeedback>())
             .Apply(snapshot.damageHits,energyActors,mode.Human?.Mech,snapshot.serverTime);
         previousMechs=mechs;
         int healed=0;

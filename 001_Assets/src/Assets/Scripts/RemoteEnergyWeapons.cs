@@ -51,7 +51,7 @@ public sealed class RemoteEnergyWeapons : MonoBehaviour
         {
             PracticeTarget target = Actor(actors, pilots, state?.pilot ?? 0);
             if (target == null || target.DeploymentId != state.deployment || !target.IsAlive) continue;
-            (target.GetComponent<PrismaOverheat>() ?? target.gameObject.AddComponent<PrismaOverheat>()).ApplyRemoteVisual(state);
+            (target.TryGetComponent(out PrismaOverheat prismaOverheat) ? prismaOverheat : target.gameObject.AddComponent<PrismaOverheat>()).ApplyRemoteVisual(state);
         }
     }
 

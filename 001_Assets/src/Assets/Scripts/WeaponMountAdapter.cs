@@ -36,7 +36,7 @@ public sealed class WeaponMountAdapter : MonoBehaviour
         if (slot==1 || slot==4) {StarterWeaponMount.Fit(weapon,slot,side,6,true,1f,true,true,false);return;}
         if (slot==3)
         {var follow=weapon.GetComponent<StarterMountFollow>();if (follow!=null) {follow.Sync();return;} StarterWeaponMount.Fit(weapon,3,side,6,true,1f,true,false,false);return;}
-        var adapter=weapon.GetComponent<WeaponMountAdapter>()??weapon.gameObject.AddComponent<WeaponMountAdapter>();
+        var adapter=weapon.GetComponent<WeaponMountAdapter>(); if(adapter==null)adapter=weapon.gameObject.AddComponent<WeaponMountAdapter>();
         if (adapter.assembly!=null && adapter.fittedScale==weapon.localScale && adapter.fittedPosition==weapon.localPosition &&
             adapter.MechSlot==slot && adapter.Side==side && adapter.frameInTurret==turretFrame) return;
         adapter.frameInTurret=turretFrame;
@@ -123,7 +123,7 @@ public sealed class WeaponMountAdapter : MonoBehaviour
         {
             var target=GetComponentInParent<PracticeTarget>();
             if (target!=null) foreach (var transform in target.GetComponentsInChildren<Transform>(true))
-            if (transform.name==(side==0?"BallSocketLeft":"BallSocketRight")) {(GetComponent<StarterMountFollow>()??gameObject.AddComponent<StarterMountFollow>()).Bind(transform,assembly.Find("Brida del chasis"));break;}
+            if (transform.name==(side==0?"BallSocketLeft":"BallSocketRight")) {(TryGetComponent(out StarterMountFollow starterMountFollow) ? starterMountFollow : gameObject.AddComponent<StarterMountFollow>()).Bind(transform,assembly.Find("Brida del chasis"));break;}
         }
         for (int i=0;i<2;i++)
         {
@@ -149,7 +149,7 @@ public sealed class WeaponMountAdapter : MonoBehaviour
         angelSocket.SetParent(controller, false);
         angelSocket.localPosition = localOffset;
         hover.SyncAimPitch();
-        (GetComponent<StarterMountFollow>() ?? gameObject.AddComponent<StarterMountFollow>()).Bind(angelSocket, housing);
+        (TryGetComponent(out StarterMountFollow starterMountFollow) ? starterMountFollow : gameObject.AddComponent<StarterMountFollow>()).Bind(angelSocket, housing);
     }
     void OnDestroy() { if (angelSocket!=null) Destroy(angelSocket.gameObject); }
 

@@ -27,6 +27,6 @@ public static class AracnidoMount
         pin.gameObject.AddComponent<StarterMountMaterial>().Owned=steel;
         Straight("Balero Arácnido sobre unión del torso",socket.position,.36f,.1f);
         Straight("Pin Arácnido retenido",socket.position+anchor.up*.035f,.2f,.16f);
-        (anchor.GetComponent<StarterMountFollow>()??anchor.gameObject.AddComponent<StarterMountFollow>()).Bind(socket,pin);
+        (anchor.TryGetComponent(out StarterMountFollow starterMountFollow) ? starterMountFollow : anchor.gameObject.AddComponent<StarterMountFollow>()).Bind(socket,pin);
     }
 }

@@ -13,7 +13,7 @@ public static class AngelEspectroR7Model
     public static GameObject InstantiateRack(Transform parent,int side=0)
     {
         Vector3[] ports=side==0?Data.portsL:Data.portsR;GameObject original=StarBreakerCasing.Create(parent,ports);
-        StarBreakerPorts set=parent.GetComponent<StarBreakerPorts>()??parent.gameObject.AddComponent<StarBreakerPorts>();set.Points=new Transform[ports.Length];
+        StarBreakerPorts set=parent.GetComponent<StarBreakerPorts>(); if(set==null)set=parent.gameObject.AddComponent<StarBreakerPorts>();set.Points=new Transform[ports.Length];
         for(int i=0;i<ports.Length;i++){Transform marker=new GameObject("R7_Emitter_"+i).transform;marker.SetParent(parent,false);marker.localPosition=ports[i];set.Points[i]=marker;}
         StarBreakerMissileVisual.Populate(parent,side);return original;
     }

@@ -20,7 +20,7 @@ public sealed class RockHealingNotice : MonoBehaviour
     {
         if (source == null || restored <= 0 || source.Pilot == null ||
             (!source.Pilot.IsHuman && !source.Pilot.IsRemotePartyMember)) return;
-        RockHealingNotice notice = source.GetComponent<RockHealingNotice>() ?? source.gameObject.AddComponent<RockHealingNotice>();
+        RockHealingNotice notice = source.GetComponent<RockHealingNotice>(); if (notice == null) notice = source.gameObject.AddComponent<RockHealingNotice>();
         notice.owner = source;
         notice.deployment = source.DeploymentId;
         notice.confirmedUntil = Time.unscaledTime + 0.5f;

@@ -945,7 +945,7 @@ public class BeaconBot : MonoBehaviour
 
         if (loadout.SelectedSlot == 5)
         {
-            CometaFlight flight = GetComponent<CometaFlight>() ?? gameObject.AddComponent<CometaFlight>();
+            CometaFlight flight = GetComponent<CometaFlight>(); if (flight == null) flight = gameObject.AddComponent<CometaFlight>();
             if (!flight.Airborne && flight.Fill > 0.9f && (recentDamage || (closeFoe && foeDistance > 12f && foeDistance < 70f)))
                 thrustUntil = Time.time + 1.25f;
         }
@@ -969,7 +969,7 @@ public class BeaconBot : MonoBehaviour
         if (loadout.IsVertice) loadout.Vertice.Move(controller, velocity, rise, dt);
         else if (loadout.IsVolador) loadout.Volador.Step(controller, velocity, velocity.sqrMagnitude > 0.01f, rise, dt);
         else if (loadout.SelectedSlot == 5)
-            (GetComponent<CometaFlight>() ?? gameObject.AddComponent<CometaFlight>()).Step(
+            (TryGetComponent(out CometaFlight cometaFlight) ? cometaFlight : gameObject.AddComponent<CometaFlight>()).Step(
                 controller, velocity, velocity.sqrMagnitude > 0.01f ? velocity.normalized : Vector3.zero,
                 Time.time < thrustUntil && !health.IsStunned, dt);
         else MechFallMotion.Move(controller, velocity, dt);

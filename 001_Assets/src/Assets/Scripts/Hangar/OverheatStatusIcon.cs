@@ -15,7 +15,7 @@ public sealed class OverheatStatusIcon : MonoBehaviour
     public static OverheatStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;
-        return target.GetComponent<OverheatStatusIcon>() ?? target.gameObject.AddComponent<OverheatStatusIcon>();
+        return target.TryGetComponent(out OverheatStatusIcon existing) ? existing : target.gameObject.AddComponent<OverheatStatusIcon>();
     }
 
     public static void ApplyRemotePlasma(PracticeTarget target, float remaining)

@@ -68,7 +68,7 @@ public sealed class HangarReturnSmokeCheck : MonoBehaviour
 			foreach(KeyValuePair<Transform,Quaternion> pair in combatRotation)pair.Key.localRotation=pair.Value;
 		}
 		loadout.Select(slot);
-		HangarOrbitView fresh=mode.GetComponent<HangarOrbitView>()??mode.gameObject.AddComponent<HangarOrbitView>();
+		HangarOrbitView fresh=mode.GetComponent<HangarOrbitView>(); if(fresh==null)fresh=mode.gameObject.AddComponent<HangarOrbitView>();
 		if((object)mode.GetComponent<HangarDisplayPortraits>()==null)mode.gameObject.AddComponent<HangarDisplayPortraits>();
 		for(int i=0;i<13;i++){fresh.Rotate(i,115);fresh.TiltBy(i,27);}
 		mode.ReturnToWorkshop();

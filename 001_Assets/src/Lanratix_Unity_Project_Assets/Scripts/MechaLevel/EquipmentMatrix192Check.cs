@@ -128,7 +128,7 @@ public sealed class EquipmentMatrix192Check : MonoBehaviour
         }
         Check(EquipmentEconomy.MechCapacity(1, profile) == 16, "Tesla del video debe tener16 de energia");
         ReferenceEquipmentMenu m = mode.gameObject.AddComponent<ReferenceEquipmentMenu>();
-        HangarWorkshop host = mode.GetComponent<HangarWorkshop>() ?? mode.gameObject.AddComponent<HangarWorkshop>();
+        HangarWorkshop host = mode.GetComponent<HangarWorkshop>(); if (host == null) host = mode.gameObject.AddComponent<HangarWorkshop>();
         int oldPage = host.Page;
         try
         {
@@ -138,7 +138,7 @@ public sealed class EquipmentMatrix192Check : MonoBehaviour
             typeof(ReferenceEquipmentMenu).GetField("mode", Private).SetValue(m, mode);
             typeof(ReferenceEquipmentMenu).GetField("host", Private).SetValue(m, host);
             typeof(ReferenceEquipmentMenu).GetField("storm", Private)
-                .SetValue(m, mode.GetComponent<StormRackArsenal>() ?? mode.gameObject.AddComponent<StormRackArsenal>());
+                .SetValue(m, mode.TryGetComponent(out StormRackArsenal arsenal) ? arsenal : mode.gameObject.AddComponent<StormRackArsenal>());
             m.Mech = 1; m.SetAccess(true); m.SelectWeaponSide(0, true);
             m.Search.Category = ArmoryCategory.Missiles; m.Search.Energy = 8;
             ArmoryEntry starBreaker = new ArmoryEntry { Family = ArmoryFamily.StarBreaker, Energy = 8 };

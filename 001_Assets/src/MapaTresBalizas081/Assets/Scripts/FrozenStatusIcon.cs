@@ -13,7 +13,7 @@ public sealed class FrozenStatusIcon : MonoBehaviour
     public static FrozenStatusIcon Ensure(PracticeTarget target)
     {
         if (target == null || !ForjaProjectile.RenderEffects) return null;
-        return target.GetComponent<FrozenStatusIcon>() ?? target.gameObject.AddComponent<FrozenStatusIcon>();
+        return target.TryGetComponent(out FrozenStatusIcon existing) ? existing : target.gameObject.AddComponent<FrozenStatusIcon>();
     }
 
     public static void ApplyRemote(PracticeTarget target, bool frozen)

@@ -140,7 +140,7 @@ public class PracticeTarget : MonoBehaviour
         else if (loadout != null && loadout.IsVolador)
             loadout.Volador.Step(controller, desiredVelocity, input.y > 0f, abilityPressed && !IsStunned, deltaTime);
         else if (loadout != null && CometaFlight.Supports(loadout.SelectedSlot))
-            (GetComponent<CometaFlight>() ?? gameObject.AddComponent<CometaFlight>()).Step(controller, desiredVelocity,
+            (TryGetComponent(out CometaFlight cometaFlight) ? cometaFlight : gameObject.AddComponent<CometaFlight>()).Step(controller, desiredVelocity,
                 transform.right * input.x + transform.forward * input.y,
                 !IsStunned && (loadout.SelectedSlot == 5 ? abilityHeld : abilityPressed), deltaTime);
         else if (loadout == null || !loadout.IsOctopus || !loadout.Ability.Dashing)

@@ -529,7 +529,7 @@ public class ArenaPrototype : MonoBehaviour
                 !returningHome && !PlayerHealth.IsStunned && GameInput.GetKeyDown(KeyCode.Space), Time.deltaTime);
         else if (!guestMovementOwner && Loadout != null && CometaFlight.Supports(Loadout.SelectedSlot))
         {
-            var flight = PlayerHealth.GetComponent<CometaFlight>() ?? PlayerHealth.gameObject.AddComponent<CometaFlight>();
+            var flight = PlayerHealth.GetComponent<CometaFlight>(); if (flight == null) flight = PlayerHealth.gameObject.AddComponent<CometaFlight>();
             // El Capitán sigue saltando mientras se mantiene el botón; el resto de
             // propulsores conserva la pulsación única.
             bool requestedJump = Loadout.SelectedSlot == 5 ? GameInput.GetKey(KeyCode.Space) :

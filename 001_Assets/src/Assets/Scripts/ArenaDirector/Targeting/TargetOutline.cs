@@ -86,7 +86,7 @@ public static class TargetVisibility
     }
     public static System.Collections.Generic.List<Surface> Surfaces(PracticeTarget target)
     {
-        var cache=target.GetComponent<TargetVisibilityCache>()??target.gameObject.AddComponent<TargetVisibilityCache>();
+        var cache=target.GetComponent<TargetVisibilityCache>(); if(cache==null)cache=target.gameObject.AddComponent<TargetVisibilityCache>();
         if(cache.Deployment!=target.DeploymentId||cache.Surfaces==null)
         {
             cache.Deployment=target.DeploymentId;cache.Surfaces=new System.Collections.Generic.List<Surface>();cache.Frame=-1;

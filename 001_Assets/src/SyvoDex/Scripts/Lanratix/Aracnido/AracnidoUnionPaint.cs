@@ -16,7 +16,7 @@ public static class AracnidoUnionPaint
     {
         foreach (Renderer renderer in root.GetComponentsInChildren<Renderer>(true))
             if (IsUnion(renderer))
-                (renderer.GetComponent<AracnidoUnionSurface>()
-                    ?? renderer.gameObject.AddComponent<AracnidoUnionSurface>()).Apply(skin);
+                (renderer.TryGetComponent(out AracnidoUnionSurface surface) ? surface
+                    : renderer.gameObject.AddComponent<AracnidoUnionSurface>()).Apply(skin);
     }
 }
