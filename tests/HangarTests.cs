@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-// Issue 5: sign-in (G2), pilot name and avatar (G3), daily reward (G7), settings (G8), account restore (G14), exit (G18)
+// Sign-in (G2), pilot name and avatar (G3), daily reward (G7), settings (G8), account restore (G14), exit (G18)
 // from the player's start in the normal build against the game server stand-in, and the results view of G11.
 // A start takes 10-30 s on a loaded machine: "Continuar con Google" is tried every 2 s until 31 s (a click on a text not
 // on screen does nothing) and each job's own steps begin at 33 s (Job), once the hangar is open; a run that only needs
@@ -204,7 +204,7 @@ public class HangarTests
             mode.EntryIntro?.Skip();
             Assert.True(Frames(40, () => { mode.ChooseInitialMech(slot); return mode.IsBattleActive; }), "the battle did not start");
 
-            // Issue 18, redeploy: the mech is lost while the team holds a beacon; on "ELIGE MECH Y PUNTO EN EL MAPA" a click on
+            // Redeploy: the mech is lost while the team holds a beacon; on "ELIGE MECH Y PUNTO EN EL MAPA" a click on
             // beacon A before a card is chosen (a disabled button) leaves the cards working: the reserve card, then the held
             // beacon, with the player's -input actions, and the reserve mech deploys at that beacon.
             Assert.True(Frames(60, () => mode.Nodes.Exists(n => n.owner == mode.Human.Team)), "the team holds no beacon");

@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
-// Issue 8: general chat and friends (G12), parties and a party battle hosted by the leader's game (G13), a solo battle
+// General chat and friends (G12), parties and a party battle hosted by the leader's game (G13), a solo battle
 // from LUCHAR through the server (G9) and the battle worker (G17), from the player's start in the normal build against
 // the game server stand-in.
 // G12, G13 and G9 share one run of three players against one server without --worker-player (so that the party
