@@ -59,10 +59,10 @@ public sealed class DesertRelief
         var reactor820 = plan.marks.Find(m => m.id == 182 && m.kind == 6);
         if (reactor800 != null && reactor820 != null)
         {
-            int found = StairPaths.FindIndex(path => System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor800.x, reactor800.z)) < 0.1f) && System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor820.x, reactor820.z)) < 0.1f));
-            if (found < 0) StairPaths.RemoveAll(path => System.Array.Exists(path, v => Vector2.Distance(v, new Vector2(reactor800.x, reactor800.z)) < 0.1f));
             var p800 = new Vector2(reactor800.x, reactor800.z);
             var p820 = new Vector2(reactor820.x, reactor820.z);
+            int found = StairPaths.FindIndex(path => System.Array.Exists(path, v => Vector2.Distance(v, p800) < 0.1f) && System.Array.Exists(path, v => Vector2.Distance(v, p820) < 0.1f));
+            if (found < 0) StairPaths.RemoveAll(path => System.Array.Exists(path, v => Vector2.Distance(v, p800) < 0.1f));
             var target = (p800 + p820) * 0.5f;
             int index = found;
             float best = float.MaxValue;
