@@ -755,7 +755,7 @@ public partial class ReferenceEquipmentMenu : MonoBehaviour
         if(Section==0&&equipped&&!Maximum(Energy))
         {
             int next=Rank(Energy)+1;GUI.enabled=IsNemesis?NemesisCatalog.CanUpgrade(mode.Hangar,next):IsNormal?ShotgunCatalog.CanUpgrade(mode.Hangar,next):EquipmentEconomy.CanUpgradeWeapon(mode.Hangar,next,Energy);
-            if(Button(new Rect(1136,963,365,63),"Mejorar · "+(IsNemesis?NemesisCatalog.UpgradeLabel(next):IsNormal?ShotgunCatalog.UpgradeLabel(next):EquipmentEconomy.WeaponUpgradeLabel(next,Energy)),20,false))
+            if(Button(new Rect(1136,963,365,63),"Mejorar · "+WeaponUpgradeCost(entry,mode.Hangar),20,false))
             {
                 if((arcoSelected?mode.UpgradeHangarArco(Energy):bastionSelected?mode.UpgradeHangarBastion(Energy):prismaSelected?mode.UpgradeHangarPrisma(Energy):IsForja?mode.UpgradeHangarForja(Energy):IsNemesis?mode.UpgradeHangarNemesis(Energy):IsLegion?mode.UpgradeHangarLegion(Energy):IsShotgun?mode.UpgradeHangarShotgun(Energy):IsRocket?mode.UpgradeHangarRocket(Energy):IsStorm?mode.UpgradeHangarStorm(Energy):mode.UpgradeHangarGemini(Energy)))
                 {Stars=Rank(Energy);Maxed=Maximum(Energy);portraitKey=liveKey="";message="Mejora guardada.";}
