@@ -257,7 +257,7 @@ public class HangarTests
     }
 
     // Runs frames at about 60 per second until the condition holds or the time is up.
-    static bool Frames(float seconds, Func<bool> done)
+    internal static bool Frames(float seconds, Func<bool> done)
     {
         var clock = Stopwatch.StartNew();
         while (clock.Elapsed.TotalSeconds < seconds)

@@ -56,7 +56,7 @@ public class WeaponRuleTests
         try
         {
             Bastion.Fire(muzzle, owner, Bastion.Spec(Bastion.StandardEnergy, 1, false));
-            for (int frame = 0; frame < 180; frame++) { System.Threading.Thread.Sleep(16); UnityEngine.Engine.RunFrame(); }   // 3 s: the wave's 40 m
+            HangarTests.Frames(3, () => false);   // 3 s of frames: the wave's 40 m
             Assert.True(struck.HP < struck.MaxHP, "the pulse did not reach the enemy in its path");
             Assert.True(behind.HP == behind.MaxHP, "the splash passed the struck team's own barrier: " + behind.HP + "/" + behind.MaxHP);
         }
